@@ -1,0 +1,8 @@
+using Matrox.Extensions;
+
+namespace NetworkAPI
+{
+    public partial class ApplianceControllerInstance
+    {
+    }
+}
