@@ -311,7 +311,7 @@ namespace NetworkAPI
             private void Schedules_CollectionChanged(object sender, System.Collections.Specialized.NotifyCollectionChangedEventArgs e)
             {
                 // Raised only when a handler is attached. It carries no details about the change.
-                if (dc != null) dc(this, new EventArgs());
+                if (itemChanged != null) itemChanged(this, new EventArgs());
             }
             #endregion
 

@@ -160,7 +160,7 @@ namespace NetworkAPI
             }
 
             // Update font size if Marquee
-            if (windowIndex == MarqueeIndex && bn != null)
+            if (windowIndex == MarqueeIndex && MarqueeFontSizeRequired != null)
             {
                UpdateMarqueeFontSize(position.Height);
             }
@@ -267,7 +267,7 @@ namespace NetworkAPI
          {
             using (new NetworkActivity(this))
             {
-               bw(this, new EventArgs());
+               LayoutChanged(this, new EventArgs());
             }
          });
       }
@@ -854,11 +854,11 @@ namespace NetworkAPI
          layout.GetWindow(windowIndex, out sw);
          windows.Add(sw);
 
-         bw(this, new EventArgs());
+         LayoutChanged(this, new EventArgs());
 
-         if (this.cp != null)
+         if (this.WindowAdded != null)
          {
-            this.cp(this, new EventArgs());
+            this.WindowAdded(this, new EventArgs());
          }
 
          // Keep the marquee (if enabled) in front

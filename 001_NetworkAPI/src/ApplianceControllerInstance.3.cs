@@ -485,9 +485,9 @@ namespace NetworkAPI {
             if (obstructedWindowIndexes.Count != 0) {
                // Listeners may cancel the move or accept the overlap, and either one skips the
                // relocation.
-               if (this.co != null) {
+               if (this.RelocateWindowRequested != null) {
                   RelocateWindowRequestedEventArgs args = new RelocateWindowRequestedEventArgs();
-                  this.co(this, args);
+                  this.RelocateWindowRequested(this, args);
                   if (args.Canceled)
                      return false;
                   else if (args.OverlapAllowed)
@@ -496,9 +496,9 @@ namespace NetworkAPI {
 
                success = this.RelocateWindows(obstructedWindowIndexes, unobstructedWindowIndexes, position);
 
-               if (!success && this.cn != null) {
+               if (!success && this.DeleteAllRequested != null) {
                   DeleteAllRequestEventArgs deleteArgs = new DeleteAllRequestEventArgs();
-                  this.cn(this, deleteArgs);
+                  this.DeleteAllRequested(this, deleteArgs);
 
                   if (deleteArgs.ShouldDelete) {
                      this.DeleteAllWindowButOneInternal(windowIndex);
@@ -542,7 +542,7 @@ namespace NetworkAPI {
       /// </summary>
       protected void UpdateMarqueeFontSize(int height) {
          MarqueeFontEventArgs args = new MarqueeFontEventArgs(this.marqueedata, height);
-         this.bn(this, args);
+         this.MarqueeFontSizeRequired(this, args);
 
          this.Layout.ClearWindowOverlay(MarqueeIndex);
          this.Layout.AddWindowTextOverlay(MarqueeIndex, this.marqueedata);
@@ -559,23 +559,23 @@ namespace NetworkAPI {
       private void ConnectionStatusUpdate(ConnectionStatuses status) {
          //Notify listeners that status has changed on a dedicated thread to ensure that current task is not blocked until all listeners have processed the event
          ThreadPool.QueueUserWorkItem(param => {
-            if (this.bp != null) {
-               this.bp(this, new ConnectionStatusEventArgs(status));
+            if (this.ConnectionStatusChanged != null) {
+               this.ConnectionStatusChanged(this, new ConnectionStatusEventArgs(status));
             }
          });
       }
 
       private void StartConditionValidation(ConnectionStatuses status) {
-         if (this.bq != null) {
-            this.bq(this, new ConnectionStatusEventArgs(status));
+         if (this.StartingAppliance != null) {
+            this.StartingAppliance(this, new ConnectionStatusEventArgs(status));
          }
       }
 
 
       private void OnDisconnected(object sender, EventArgs args) {
          ConnectionStatusUpdate(ConnectionStatuses.Disconnected);
-         if (bo != null) {
-            bo(sender, EventArgs.Empty);
+         if (Disconnected != null) {
+            Disconnected(sender, EventArgs.Empty);
          }
       }
 
@@ -876,7 +876,7 @@ namespace NetworkAPI {
       protected virtual void RaiseAudioEncoderListChanged(EventArgs args) {
          // The handler is read into a local before the null check so that an unsubscribe on
          // another thread cannot null it between the check and the call.
-         var localEvent = this.cf;
+         var localEvent = this.AudioEncoderListChanged;
          if (localEvent != null) {
             localEvent(this, args);
          }

@@ -7,7 +7,6 @@ using System.Text.RegularExpressions;
 
 namespace NetworkAPI {
 	public partial class ApplianceControllerInstance {
-		public delegate void ConnectionStatusChangedEvent(ApplianceControllerInstance sender, int previousStatus, int currentStatus);
 
 		// Encoder Stuff
 

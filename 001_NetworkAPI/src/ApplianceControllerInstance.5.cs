@@ -117,6 +117,13 @@ namespace NetworkAPI
         /// </summary>
         public event EventHandler NoOutputDetected;
 
+        public event EventHandler AudioTrackMapChanged;
+        public event EventHandler DistributedWallDoesNotExist;
+        public event EventHandler WindowsDefinitionsChanged;
+        public event EventHandler PopupExtendedSourceInformation;
+        public event EventHandler RegionChanged;
+        public event EventHandler ApplianceStopped;
+
         #region Member data
 
         public string LayoutName

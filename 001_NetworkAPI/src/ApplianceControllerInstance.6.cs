@@ -33,7 +33,7 @@ namespace NetworkAPI
 		protected void OnLayoutChanged()
 		{
 			windows.SortByZOrder();
-			var LayoutChanged = bw;
+			var LayoutChanged = this.LayoutChanged;
 			if (LayoutChanged != null)
 				LayoutChanged(this, new EventArgs());
 		}
@@ -390,7 +390,7 @@ namespace NetworkAPI
 
 		protected virtual void RaiseRecordingListChanged(EventArgs args)
 		{
-			var RecordingListChanged = cg;
+			var RecordingListChanged = this.RecordingListChanged;
 			if (RecordingListChanged != null)
 				RecordingListChanged(this, args);
 		}
@@ -734,7 +734,7 @@ namespace NetworkAPI
 
 		protected virtual void RaiseRtspServerListChanged(EventArgs args)
 		{
-			var RtspServerListChanged = cc;
+			var RtspServerListChanged = this.RtspServerListChanged;
 			if (RtspServerListChanged != null)
 				RtspServerListChanged(this, args);
 		}

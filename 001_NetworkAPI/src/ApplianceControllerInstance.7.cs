@@ -293,7 +293,7 @@ namespace NetworkAPI
         {
             // Copying the delegate to a local first means a handler removed on another thread
             // between the null check and the call cannot cause a null reference.
-            EventHandler sourceListChanged = cb;
+            EventHandler sourceListChanged = SourceListChanged;
             if (sourceListChanged != null)
             {
                 sourceListChanged(this, args);
@@ -879,7 +879,7 @@ namespace NetworkAPI
 
         protected virtual void RaiseStreamingServerListChanged(EventArgs args)
         {
-            EventHandler streamingServerListChanged = cd;
+            EventHandler streamingServerListChanged = StreamingServerListChanged;
             if (streamingServerListChanged != null)
             {
                 streamingServerListChanged(this, args);

@@ -371,11 +371,11 @@ namespace NetworkAPI
             public NetworkActivity(ApplianceControllerInstance parent)
             {
                 this.parent = parent;
-                // The counter is static, so it is shared by all controller instances. The bs event
+                // The counter is static, so it is shared by all controller instances. The BeginNetworkActivity event
                 // fires only on the transition from no activity to some activity.
-                if (counter == 0 && this.parent.bs != null)
+                if (counter == 0 && this.parent.BeginNetworkActivity != null)
                 {
-                    this.parent.bs(this.parent, new EventArgs());
+                    this.parent.BeginNetworkActivity(this.parent, new EventArgs());
                 }
 
                 counter++;
@@ -402,12 +402,12 @@ namespace NetworkAPI
                 if (hasActivity)
                 {
                     // Free runs at most once because of hasActivity, even when both Dispose and
-                    // the finalizer run. When the count returns to zero, bv is raised.
+                    // the finalizer run. When the count returns to zero, EndNetworkActivity is raised.
                     counter--;
                     // Trigger the event if no other activity is running
-                    if (counter == 0 && parent != null && parent.bv != null)
+                    if (counter == 0 && parent != null && parent.EndNetworkActivity != null)
                     {
-                        parent.bv(this, new EventArgs());
+                        parent.EndNetworkActivity(this, new EventArgs());
                     }
 
                     // The parent reference is dropped after release, so a later finalizer call
@@ -435,11 +435,11 @@ namespace NetworkAPI
             public NetworkConnection(ApplianceControllerInstance parent)
             {
                 this.parent = parent;
-                // Same scheme as NetworkActivity, with a separate static counter. bt marks the
-                // first open connection and bu marks the last one closed.
-                if (counter == 0 && this.parent.bt != null)
+                // Same scheme as NetworkActivity, with a separate static counter. BeginNetworkConnection marks the
+                // first open connection and EndNetworkConnection marks the last one closed.
+                if (counter == 0 && this.parent.BeginNetworkConnection != null)
                 {
-                    this.parent.bt(this.parent, new EventArgs());
+                    this.parent.BeginNetworkConnection(this.parent, new EventArgs());
                 }
 
                 counter++;
@@ -465,9 +465,9 @@ namespace NetworkAPI
                 {
                     counter--;
                     // Trigger the event if no other activity is running
-                    if (counter == 0 && parent != null && parent.bu != null)
+                    if (counter == 0 && parent != null && parent.EndNetworkConnection != null)
                     {
-                        parent.bu(this, new EventArgs());
+                        parent.EndNetworkConnection(this, new EventArgs());
                     }
 
                     parent = null;
