@@ -712,7 +712,7 @@ namespace NetworkAPI
             return;
 
          // Every Z is raised by one so that slot 0 is free for this window.
-         foreach (var win in windows)
+         foreach (Appliance.StreamingWindow win in windows)
          {
             win.Z++;
          }

@@ -96,6 +96,13 @@ namespace NetworkAPI
 
         public void TogglSourceTourPlayPause(string sourceName)
         {
+            VirtualSource virtualSource;
+            GetVirtualSource(sourceName, out virtualSource);
+            if (virtualSource != null)
+            {
+                foreach (string tourSourceName in virtualSource.Sources)
+                    ToggleSourcePlayPause(tourSourceName);
+            }
         }
 
         public void ToggleSourcePlayPause(string sourceName)

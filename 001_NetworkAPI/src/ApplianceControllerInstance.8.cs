@@ -1241,8 +1241,13 @@ namespace NetworkAPI
                 // Save to controller.
                 SaveVirtualSources(VirtualSources);
 
+                // A new tour enters the source cache the way GetAllSourcesSettings enters the saved ones.
                 if (isNew)
+                {
+                    lock (sourceCache)
+                        sourceCache[virtualSource.Name] = new Appliance.SourceSettings() { Type = Appliance.SourceSettings.SourceType.SourceTouring };
                     RaiseSourceListChanged(EventArgs.Empty);
+                }
 
                 foreach (string layoutName in Layouts)
                 {

@@ -549,6 +549,10 @@ namespace NetworkAPI
                 // update auto start settings, to autostart the appliance.
                 this.appliance.SetAutoStart(autoStart, false, startWithoutBackground, noWindowsFrame, noLayout);
 
+                // The schedules saved on the appliance are read once it is connected and started.
+                scheduleManager.Appliance = this.appliance;
+                scheduleManager.LoadFromController();
+
                 VirtualSources = new VirtualSourceList();
 
                 Size retMode;
