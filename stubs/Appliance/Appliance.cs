@@ -1171,13 +1171,14 @@ namespace NetworkAPI
         public CommandStatus GetEncoderSettings(string encoderName, out EncoderSettings settings) { return Read(encoders, encoderName, s => new EncoderSettings(s), out settings); }
         public CommandStatus GetAllEncodersSettings(out Dictionary<string, EncoderSettings> all) { return All(encoders, s => new EncoderSettings(s), out all); }
 
+        /// <summary>An empty source name or a null region keeps the one the device has.</summary>
         public CommandStatus SetEncoderSettings(string encoderName, ref EncoderSettings settings)
         {
             EncoderSettings given = settings;
             return Change(encoders, encoderName, s =>
             {
-                s.SourceName = given.SourceName;
-                s.Region = given.Region;
+                s.SourceName = string.IsNullOrEmpty(given.SourceName) ? s.SourceName : given.SourceName;
+                s.Region = given.Region ?? s.Region;
                 s.FrameRate = given.FrameRate;
                 s.State = given.State;
             });
