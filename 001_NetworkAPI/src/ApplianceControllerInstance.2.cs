@@ -678,7 +678,7 @@ namespace NetworkAPI
          int zObstacle = -1;
          for (i = windows.ZOrderedList.IndexOf(windowIndex) - 1; i >= 0; --i) //test all windows before including window in ZOrder
          {
-            if (i != MarqueeIndex)
+            if (windows.ZOrderedList[i] != MarqueeIndex)
             {
                if (windows[windowIndex].Position.IntersectsWith(windows[windows.ZOrderedList[i]].Position))
                {

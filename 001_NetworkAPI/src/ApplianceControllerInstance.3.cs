@@ -516,7 +516,7 @@ namespace NetworkAPI {
             if (index != windowIndex && index != MarqueeIndex) {
                // A marquee being placed never counts as obstructing anything, and the marquee
                // window itself is never moved.
-               if (windowIndex != MarqueeIndex && position.IntersectsWith(Windows[index].Position)) {
+               if ((MarqueeIndex == -1 || windowIndex != MarqueeIndex) && position.IntersectsWith(Windows[index].Position)) {
                   obstructedWindowIndexes.Add(index);
                } else {
                   unobstructedWindowIndexes.Add(index);
