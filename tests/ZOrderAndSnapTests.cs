@@ -66,8 +66,8 @@ namespace Tests
             var c = Wall.Open(out a);
             Wall.Add(c, "Input 1", R(0, 0, 1000, 600));
             c.SetMarquee(new Appliance.TextOverlay(), 100, MarqueeLocation.Top, false);
+            Assert.False(c.CanBringForward(0) || c.CanBringForward(1) || c.CanSendBackward(1)); // only the banner is above 0
             Wall.Until(c, () => c.WindowsCount == 3 && c.GetWindowZ(1) == 2, () => c.AddWindow("Page", R(500, 0, 1000, 600), false, true));
-            Assert.False(c.CanBringForward(1) || c.CanSendBackward(1));
             c.BringForward(0);
             Assert.Equal(new[] { 1, 2, 0 }, Z(c));
             c.BringToFront(2);
