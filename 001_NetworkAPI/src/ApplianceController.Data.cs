@@ -218,7 +218,7 @@ namespace NetworkAPI
             #endregion
 
             #region "Private members"
-            private static bool loadingData = false;
+            private bool loadingData = false;
             #endregion
 
             #region "Private methods"
