@@ -146,8 +146,14 @@ namespace Tests
             var c = Wall(out a, "Input 1", "Input 2");
             Track(c, 0, P + "Main_Input 1_1", "Input 1");
             Track(c, 1, "Shared", "Input 2");
+            Appliance.Layout main;
+            List<string> tracks;
+            a.GetLayout("Main", out main);
+            main.SetAudioTracks(new List<string> { P + "Main_Input 1_1", "Shared" });
             c.ClearLayoutAudioTracks();
             Assert.Equal(new[] { "Shared" }, DeviceTracks(a));
+            main.GetLayoutAudioTracks(out tracks);
+            Assert.Empty(tracks);
             c.SyncToWindowClientAudio();
             Assert.Equal("", c.GetWindowClientAudioTrackName(0) + c.GetWindowClientAudioTrackName(1));
         }

@@ -28,10 +28,13 @@ namespace Tests
             int starting = 0;
             c.ConnectionStatusChanged += (s, e) => seen.Add(e.Status);
             c.StartingAppliance += (s, e) => starting++;
+            int before = 0, after = 0;
+            c.Disconnected += (s, e) => before++;
 
             Assert.Equal(InitError.Success, c.Init(a, Controller.Password, false, false, false, false, false, true, "Wall"));
             Assert.True(a.IsStarted && a.AutoStart && c.IsInitialized);
             Assert.Equal(1, starting);
+            c.Disconnected += (s, e) => after++;
             Assert.Equal(new[] { ConnectionStatuses.ConnectionInitiated, ConnectionStatuses.StartingAppliance, ConnectionStatuses.RetrievingData, ConnectionStatuses.ConnectionCompleted }, Take(seen, 4));
             Assert.Equal(new[] { "", "Input 1", "Input 2", "Camera", "Page" }, c.Sources);
             // each list but the tracks starts with its empty "none" entry
@@ -56,6 +59,7 @@ namespace Tests
             c.Disconnect();
             Assert.False(a.IsConnected);
             Assert.Equal(new[] { ConnectionStatuses.Disconnected }, Take(seen, 1));
+            Assert.Equal((1, 1), (before, after));
         }
 
         [Theory]

@@ -168,17 +168,17 @@ namespace Tests
             Appliance appliance;
             var controller = Controller.Start(out appliance);
             Controller.OpenNewLayout(controller, "Main");
-            controller.UpdateVirtualSource(Steps.Tour("Tour", 10, "Input 2", "Camera"));
+            controller.UpdateVirtualSource(Steps.Tour("Tour", 10, "Page", "Camera", "Input 2", "Camera"));
             Steps.Show(controller, "Input 1");
             controller.SetSource(0, "Tour");
 
             controller.RenameSource("Camera", "Door");
-            Assert.Equal(Steps.Listing(10, "Input 2", "Door"), Steps.WindowItems(appliance, 0));
+            Assert.Equal(Steps.Listing(10, "Page", "Door", "Input 2", "Door"), Steps.WindowItems(appliance, 0));
             controller.DeleteSource("Input 2");
-            Assert.Equal(Steps.Listing(10, "Door"), Steps.WindowItems(appliance, 0));
+            Assert.Equal(Steps.Listing(10, "Page", "Door", "Door"), Steps.WindowItems(appliance, 0));
             VirtualSource saved;
             Steps.Reopen(appliance).GetVirtualSource("Tour", out saved);
-            Assert.Equal(new[] { "Door" }, saved.Sources);
+            Assert.Equal(new[] { "Page", "Door", "Door" }, saved.Sources);
         }
     }
 }

@@ -78,6 +78,9 @@ namespace Tests
             controller.UpdateVirtualSource(Steps.Tour("Tour", 10, "Input 1", "Camera"));
             Assert.True(controller.IsSourceVirtual("Tour"));
             Assert.Contains("Tour", controller.Sources);
+            Appliance.SourceSettings settings;
+            controller.GetSourceSettings("Tour", out settings);
+            Assert.True(settings.AudioTrack);
 
             // LayoutChanged: the window added, then twice from the tour put on it.
             Steps.LayoutChanges(controller, 3, () => controller.AddWindow("Tour", new Rectangle(0, 0, 960, 540), false, false));

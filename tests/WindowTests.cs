@@ -195,6 +195,17 @@ namespace Tests
             c.DeleteMarquee();
             Assert.False(c.GetMarquee(out text));
             Assert.Equal(0, c.WindowsCount);
+
+            // Windows [Camera, banner, Input 2]: deleting all but Camera deletes the banner too.
+            Wall.Add(c, "Camera", R(0, 400, 900, 500));
+            c.SetMarquee(new Appliance.TextOverlay { Text = "Old" }, 100, MarqueeLocation.Top, false);
+            Wall.Add(c, "Input 2", R(1000, 400, 900, 500));
+            c.DeleteAllWindowButOne(0);
+            Assert.Equal(-1, c.MarqueeIndex);
+            Assert.False(c.GetMarquee(out text));
+            c.SetMarquee(new Appliance.TextOverlay { Text = "New" }, 100, MarqueeLocation.Top, false);
+            c.DeleteAllWindowButOne(1);
+            Assert.Equal(0, c.MarqueeIndex);
         }
     }
 }

@@ -94,6 +94,7 @@ namespace NetworkAPI {
                windows.RemoveAt(j);
             }
          }
+         MarqueeIndex = GetMarqueeWindowIndex();
       }
       protected void UseSizeIfNearest(Size currentSize, Size targetSize, ref int minDistance, ref Size newSize) {
          // Distance is the smaller of the width and height gaps, so a size that matches on one

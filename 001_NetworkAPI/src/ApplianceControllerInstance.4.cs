@@ -545,6 +545,7 @@ namespace NetworkAPI {
 				{
 					this.DeleteAudioTrack(ats.AudioTrackName);
 				}
+				layoutAudioTracks.Remove(ats.AudioTrackName);
 				this.DeleteWindowClientAudio(index);
 			}
 			this.Layout.SetAudioTracks(layoutAudioTracks);

@@ -1241,11 +1241,10 @@ namespace NetworkAPI
                 // Save to controller.
                 SaveVirtualSources(VirtualSources);
 
-                // A new tour enters the source cache the way GetAllSourcesSettings enters the saved ones.
+                // A new tour enters the source cache through the same code that Init uses.
                 if (isNew)
                 {
-                    lock (sourceCache)
-                        sourceCache[virtualSource.Name] = new Appliance.SourceSettings() { Type = Appliance.SourceSettings.SourceType.SourceTouring };
+                    GetAllSourcesSettings(ref sourceCache);
                     RaiseSourceListChanged(EventArgs.Empty);
                 }
 

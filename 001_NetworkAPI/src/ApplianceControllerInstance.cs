@@ -423,10 +423,6 @@ namespace NetworkAPI
             {
                 this.appliance.Connected += ApplianceConnected;
                 this.appliance.Disconnected += OnDisconnected;
-                // The external Disconnected handler is attached only if one is set at Init time.
-                // Handlers added later are not forwarded.
-                if(Disconnected != null)
-                    this.appliance.Disconnected += Disconnected;
 
                 // Connect to our Appliance
                 if (!appliance.IsConnected)
@@ -889,7 +885,9 @@ namespace NetworkAPI
                         int sourceIndex = virtualSourcesSources.FindIndex(item => item == originalName);
                         if (sourceIndex > -1)
                         {
-                            virtualSource.Sources[sourceIndex] = newName;
+                            for (int i = sourceIndex; i < virtualSourcesSources.Count; i++)
+                                if (virtualSourcesSources[i] == originalName)
+                                    virtualSourcesSources[i] = newName;
                             UpdateVirtualSource(virtualSource);
                         }
                     }
