@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Drawing;
 using System.Linq;
 using NetworkAPI;
@@ -12,6 +13,14 @@ namespace Tests
         static Rectangle R(int x, int y, int w, int h) { return Wall.R(x, y, w, h); }
 
         static int[] Z(ApplianceControllerInstance c) { return Enumerable.Range(0, c.WindowsCount).Select(c.GetWindowZ).ToArray(); }
+
+        static int[] DeviceZ(Appliance a)
+        {
+            Appliance.Layout layout;
+            List<Appliance.StreamingWindow> windows;
+            a.GetLayoutAndWindows("Main", out layout, out windows);
+            return windows.Select(w => w.Z).ToArray();
+        }
 
         // Back to front: 0 and 1 apart, 2 overlapping both.
         static ApplianceControllerInstance Stack(out Appliance a)
@@ -45,6 +54,8 @@ namespace Tests
                 default: c.ChangeZOrder(i, int.Parse(p[2])); break;
             }
             Assert.Equal(new[] { z0, z1, z2 }, Z(c));
+            if (p[0] != "z")
+                Assert.Equal(Z(c), DeviceZ(a));
         }
 
         [Fact]
@@ -72,6 +83,14 @@ namespace Tests
             Assert.Equal(new[] { 1, 2, 0 }, Z(c));
             c.BringToFront(2);
             Assert.Equal(new[] { 0, 2, 1 }, Z(c));
+
+            // A delete and an add across the banner, then the layout read back from the device.
+            c.DeleteWindow(0);
+            Wall.Until(c, () => c.WindowsCount == 3 && c.GetWindowZ(0) == 2, () => c.AddWindow("Camera", R(0, 0, 800, 450), false, true));
+            Assert.Equal(Z(c), DeviceZ(a));
+            Controller.OpenNewLayout(c, "Other");
+            Controller.WaitFor(h => c.LayoutChanged += h, h => c.LayoutChanged -= h, () => c.LayoutName = "Main");
+            Assert.Equal((0, 2), (c.MarqueeIndex, c.GetWindowZ(0)));
         }
 
         [Theory]

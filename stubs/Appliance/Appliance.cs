@@ -750,8 +750,8 @@ namespace NetworkAPI
                 int index = InvalidIndexValue;
                 CommandStatus status = Act(data =>
                 {
-                    int z = data.Windows.Count == 0 ? 0 : data.Windows.Max(w => w.Z) + 1;
-                    data.Windows.Add(new WindowData { Position = position, Source = source ?? string.Empty, Z = z });
+                    // A new window takes the top level.
+                    data.Windows.Add(new WindowData { Position = position, Source = source ?? string.Empty, Z = data.Windows.Count });
                     index = data.Windows.Count - 1;
                     return CommandStatus.OK;
                 });
@@ -779,9 +779,30 @@ namespace NetworkAPI
                 return ActOnWindow(windowIndex, w => { w.Position = position; return CommandStatus.OK; });
             }
 
+            /// <summary>
+            /// Puts the window at level z, moving the windows at z or above up by one; the levels
+            /// then run 0..n-1 again, so a z past the top puts the window on top.
+            /// </summary>
             public CommandStatus SetWindow(int windowIndex, int z)
             {
-                return ActOnWindow(windowIndex, w => { w.Z = z; return CommandStatus.OK; });
+                return Act(data =>
+                {
+                    if (windowIndex < 0 || windowIndex >= data.Windows.Count)
+                        return CommandStatus.InvalidIndex;
+                    foreach (WindowData other in data.Windows)
+                        if (other.Z >= z)
+                            other.Z++;
+                    data.Windows[windowIndex].Z = z;
+                    Renumber(data.Windows);
+                    return CommandStatus.OK;
+                });
+            }
+
+            private static void Renumber(List<WindowData> windows)
+            {
+                int level = 0;
+                foreach (WindowData window in windows.OrderBy(w => w.Z).ToList())
+                    window.Z = level++;
             }
 
             public CommandStatus DeleteWindow(int windowIndex)
@@ -791,6 +812,7 @@ namespace NetworkAPI
                     if (windowIndex < 0 || windowIndex >= data.Windows.Count)
                         return CommandStatus.InvalidIndex;
                     data.Windows.RemoveAt(windowIndex);
+                    Renumber(data.Windows);
                     return CommandStatus.OK;
                 });
             }
