@@ -60,6 +60,13 @@ namespace Tests
             Assert.False(a.IsConnected);
             Assert.Equal(new[] { ConnectionStatuses.Disconnected }, Take(seen, 1));
             Assert.Equal((1, 1), (before, after));
+
+            // A second Init with the same appliance: each event still reaches each handler once.
+            Assert.Equal(InitError.Success, c.Init(a, Controller.Password, false));
+            c.Disconnect();
+            Assert.Equal((2, 2), (before, after));
+            Assert.Equal(new[] { ConnectionStatuses.ConnectionInitiated, ConnectionStatuses.StartingAppliance, ConnectionStatuses.RetrievingData, ConnectionStatuses.ConnectionCompleted, ConnectionStatuses.Disconnected }, Take(seen, 5));
+            Assert.False(seen.TryTake(out _, 500));
         }
 
         [Theory]

@@ -54,9 +54,7 @@ namespace Tests
                 default: c.ChangeZOrder(i, int.Parse(p[2])); break;
             }
             Assert.Equal(new[] { z0, z1, z2 }, Z(c));
-            // The four commands the device follows level for level; ChangeZOrder is left out.
-            if (p[0] != "z")
-                Assert.Equal(Z(c), DeviceZ(a));
+            Assert.Equal(Z(c), DeviceZ(a));
         }
 
         [Fact]

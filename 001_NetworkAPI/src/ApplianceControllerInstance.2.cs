@@ -792,8 +792,10 @@ namespace NetworkAPI
                windows[windows.ZOrderedList[i]].Z = windows[windows.ZOrderedList[i]].Z - 1;
             }
          }
+         // The device inserts at the level it is sent, so a window moving forward goes just above that level.
+         int deviceZ = newZOrder > windows[windowIndex].Z ? newZOrder + 1 : newZOrder;
          windows[windowIndex].Z = newZOrder;
-         layout.SetWindow(windowIndex, newZOrder);
+         layout.SetWindow(windowIndex, deviceZ);
          OnLayoutChanged();
       }
       public Appliance.CommandStatus Dir(string path, out string[] items)

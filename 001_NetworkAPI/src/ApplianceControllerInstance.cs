@@ -421,7 +421,9 @@ namespace NetworkAPI
 
             using (var networkAccess = new NetworkConnection(this))
             {
+                this.appliance.Connected -= ApplianceConnected;
                 this.appliance.Connected += ApplianceConnected;
+                this.appliance.Disconnected -= OnDisconnected;
                 this.appliance.Disconnected += OnDisconnected;
 
                 // Connect to our Appliance
