@@ -65,7 +65,10 @@ namespace NetAPIClientForServiceStack
 
         private static bool ValidateRemoteCertificate(object sender, X509Certificate cert, X509Chain chain, SslPolicyErrors policyErrors)
         {
-            return cert.Subject.ToUpperInvariant().Contains("CN=NETAPICA_SSL");
+            // The chain must be trusted. The service's certificate names the service, not the host,
+            // so for that certificate alone a name mismatch is accepted.
+            return policyErrors == SslPolicyErrors.None
+                || (policyErrors == SslPolicyErrors.RemoteCertificateNameMismatch && cert.Subject.ToUpperInvariant().Contains("CN=NETAPICA_SSL"));
         }
 
         /// <summary>
@@ -116,7 +119,7 @@ namespace NetAPIClientForServiceStack
                 using (var AsyncCts = new CancellationTokenSource(60 * 1000))
                 {
                     int numVal = netAPIPreviewAttributes.Continuous ? 1 : 0;
-                    string queryString = "?SourceName=" + netAPIPreviewAttributes.SourceName  + "&width=" + netAPIPreviewAttributes.PreviewWidth + 
+                    string queryString = "?SourceName=" + HttpUtility.UrlEncode(netAPIPreviewAttributes.SourceName, Encoding.UTF8)  + "&width=" + netAPIPreviewAttributes.PreviewWidth + 
                                         "&height=" + netAPIPreviewAttributes.PreviewHeight + "&Continuous=" + numVal;
                     string bearerTarget = uriString + @"/NetAPI/ImagePreview/" + queryString;
                     var response = await this.SendImageAsync("GET", bearerTarget, AsyncCts.Token).ConfigureAwait(false);
@@ -168,10 +171,11 @@ namespace NetAPIClientForServiceStack
                         // cancelled
                         if (completedTask == cancellationTaskCompletionSource.Task)
                         {
-                            //  Making damn sure that none of the extension task goes unobserved
+                            //  Making damn sure that none of the extension task goes unobserved: reading Exception observes a failure
                             responseTask.ContinueWith((taskCompleted) =>
                             {
-                             taskCompleted.Result.Close();
+                             if (taskCompleted.Exception == null && !taskCompleted.IsCanceled)
+                                 taskCompleted.Result.Close();
                              });
                             responseResult = string.Empty;
                         }
@@ -237,10 +241,11 @@ namespace NetAPIClientForServiceStack
                         // cancelled
                         if (completedTask == cancellationTaskCompletionSource.Task)
                         {
-                            //  Making damn sure that none of the extension task goes unobserved
+                            //  Making damn sure that none of the extension task goes unobserved: reading Exception observes a failure
                             responseTask.ContinueWith((taskCompleted) =>
                             {
-                                taskCompleted.Result.Close();
+                                if (taskCompleted.Exception == null && !taskCompleted.IsCanceled)
+                                    taskCompleted.Result.Close();
                             });
                             responseResult = new Tuple<string, byte[]>(string.Empty, null);
                         }
