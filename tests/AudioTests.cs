@@ -51,6 +51,7 @@ namespace Tests
             a.GetAudioEncoderSettings("Copy", out s);
             Assert.Equal("Input 1", s.SourceName);
             Assert.Contains("Copy", c.AudioEncoderNames);
+            Assert.NotEqual(OK, c.CopyAudioEncoder("Voice", "Copy"));
 
             Assert.Equal(OK, c.DeleteAudioEncoder("Voice"));
             Assert.Equal(NotFound, a.GetAudioEncoderSettings("Voice", out s));

@@ -54,6 +54,7 @@ namespace Tests
             Assert.Equal("Input 1", s.SourceName);
             Assert.Equal(Rate.Enc_15fps, s.FrameRate);
             Assert.Equal(Appliance.EncoderSettings.EncodingState.Enc_Inactive, s.State);
+            Assert.NotEqual(OK, c.CopyEncoder("Main", "Copy"));
 
             Assert.Equal(OK, c.DeleteEncoder("Main"));
             Assert.DoesNotContain("Main", c.EncoderNames);

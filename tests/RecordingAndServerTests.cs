@@ -90,6 +90,9 @@ namespace Tests
             Assert.Equal("6006  A", string.Join(" ", s.BasePort, s.Suffix, s.AudioEncoderSettings.AudioEncoderName));
             c.GetRtspServerSettings("Copy", out s);
             Assert.Equal(Appliance.RtspServerSettings.RtspServerState.Rtsp_Inactive, s.State);
+            Assert.NotEqual(OK, c.CopyRtspServer("Live", "Copy", false, 6012));
+            a.GetRtspServerSettings("Copy", out s);
+            Assert.Equal(6006, s.BasePort);
 
             Assert.Equal(OK, c.DeleteRtspServer("Live"));
             Assert.DoesNotContain("Live", c.RtspServerNames);

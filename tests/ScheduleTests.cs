@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.Linq;
 using NetworkAPI;
 using Xunit;
@@ -57,7 +58,16 @@ namespace Tests
                 new DateScheduleItem(Apply("Main"), new DateTime(2024, 3, 5, 14, 7, 0)),
                 new IntervalScheduleItem("\"SetWindow <l> <w> /S:\"\"Input 1\"\"\"", 90),
             };
-            Assert.Equal(new[] { "Sunday,07:05", "31,09:05", "05/03/2024,14:07", "Interval,0:0:90" }, items.Select(i => i.Schedule));
+            var culture = CultureInfo.CurrentCulture;
+            CultureInfo.CurrentCulture = new CultureInfo("de-DE"); // dates written 05.03.2024 here
+            try
+            {
+                Assert.Equal(new[] { "Sunday,07:05", "31,09:05", "05/03/2024,14:07", "Interval,0:0:90" }, items.Select(i => i.Schedule));
+            }
+            finally
+            {
+                CultureInfo.CurrentCulture = culture;
+            }
             foreach (var item in items)
                 Assert.Equal(Appliance.CommandStatus.OK, appliance.AppendScheduleItem(item));
 

@@ -155,6 +155,7 @@ namespace Tests
             Assert.Equal(1, c.WindowIndexFromPoint(new Point(1000, 600)));
             Assert.Equal(0, c.WindowIndexFromPoint(new Point(10, 10)));
             Assert.Equal(InvalidWindowIndex, c.WindowIndexFromPoint(new Point(3000, 1000)));
+            Assert.Equal(c.NoSource, c.GetWindowSource(InvalidWindowIndex));
             Assert.Equal(new[] { 0, 1, 2 }, Enumerable.Range(0, 3).Select(c.GetWindowZ));
             c.SetSource(1, c.NoSource);
             c.SetSource(2, "Camera");

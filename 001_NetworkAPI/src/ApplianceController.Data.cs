@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
+using System.Globalization;
 using System.Linq;
 using System.Runtime.CompilerServices;
 using System.Xml.Serialization;
@@ -59,7 +60,7 @@ namespace NetworkAPI
                 {
                     // Day comes before month. For example, 5 March 2024 at 14:07 gives
                     // "05/03/2024,14:07".
-                    return ExecutionDateTime.ToString("dd/MM/yyyy,HH:mm");
+                    return ExecutionDateTime.ToString("dd/MM/yyyy,HH:mm", CultureInfo.InvariantCulture);
                 }
             }
         }
@@ -139,7 +140,7 @@ namespace NetworkAPI
                 get
                 {
                     // For example, "Monday" with 14:30:00 gives "Monday,14:30".
-                    return WeekDay + "," + new DateTime(ExecutionTime.Ticks).ToString("HH:mm");
+                    return WeekDay + "," + new DateTime(ExecutionTime.Ticks).ToString("HH:mm", CultureInfo.InvariantCulture);
                 }
             }
         }
@@ -159,7 +160,7 @@ namespace NetworkAPI
                 {
                     // Only the hour and minute of timeOfDay are used. The day is not
                     // range-checked, so 5 at 09:00 gives "5,09:00" and 40 is sent as given.
-                    return dayOfTheMonth + "," + this.timeOfDay.ToString("HH:mm");
+                    return dayOfTheMonth + "," + this.timeOfDay.ToString("HH:mm", CultureInfo.InvariantCulture);
                 }
             }
 

@@ -28,7 +28,7 @@ namespace NetworkAPI
             // stored as client data so it can be recognised later.
             if (sourceIndex > -1 && SourcesSettings[sourceIndex].Type == Appliance.SourceSettings.SourceType.SourceTouring)
             {
-               layout.SetWindowClientData(windowIndex, ClientName, "SourceTouring", source, false);
+               layout.SetWindowClientData(windowIndex, ClientName, SourceTouring, source, false);
                // Old schedule items are cleared first so a previous rotation does not interleave
                // with the new one.
                layout.DeleteAllWindowScheduleItems(windowIndex);
@@ -68,7 +68,7 @@ namespace NetworkAPI
             {
                // Clearing the touring client data and all schedule items stops any previous
                // rotation from overwriting the source set here.
-               layout.SetWindowClientData(windowIndex, ClientName, "SourceTouring", string.Empty, false);
+               layout.SetWindowClientData(windowIndex, ClientName, SourceTouring, string.Empty, false);
                layout.DeleteAllWindowScheduleItems(windowIndex);
                layout.DeleteAllScheduleItems();
 

@@ -708,9 +708,9 @@ namespace NetworkAPI {
                status = this.CreateAudioEncoder(newAudioEncoderName, settings.SourceName);
             }
 
-            // The returned status comes from this lookup, not from the create call, so a create
-            // that fails for an existing name can still report OK.
-            status = this.Appliance.GetAudioEncoder(newAudioEncoderName, out audioEncoder);
+            // A failed create is returned as it is, not replaced by a lookup of an existing name.
+            if (Appliance.CommandStatus.OK == status)
+               status = this.Appliance.GetAudioEncoder(newAudioEncoderName, out audioEncoder);
 
             if (Appliance.CommandStatus.OK == status && audioEncoder != null) {
                this.RaiseAudioEncoderListChanged(new EventArgs());

@@ -252,9 +252,9 @@ namespace NetworkAPI {
 					commandStatus = this.CreateEncoder(newEncoderName, settings.SourceName, new Rectangle());
 				}
 
-				// Looks up the new encoder regardless of whether creation above succeeded, so the
-				// returned status reflects this lookup and the settings step, not CreateEncoder.
-				commandStatus = this.Appliance.GetEncoder(newEncoderName, out encoder);
+				// A failed create is returned as it is, so no existing encoder of that name is overwritten.
+				if (commandStatus == Appliance.CommandStatus.OK)
+					commandStatus = this.Appliance.GetEncoder(newEncoderName, out encoder);
 				if (commandStatus == Appliance.CommandStatus.OK && encoder != null)
 				{
 					commandStatus = this.SetEncoderSettings(newEncoderName, settings);
@@ -435,11 +435,11 @@ namespace NetworkAPI {
 			if (commandStatus == Appliance.CommandStatus.OK && audioTrack != null)
 			{
 				// The appliance track is updated only when the source is not a virtual source and
-				// a track name is set.
+				// a track name is set; the track's own schedule items are cleared, the layout's are kept.
 				GetVirtualSource(settings.SourceName, out var vSource);
 				if (vSource == null)
 				{
-					layout.DeleteAllScheduleItems();
+					audioTrack.DeleteAllScheduleItems();
 					if (!string.IsNullOrEmpty(settings.AudioTrackName))
 					{
 						commandStatus = audioTrack.SetSettings(settings);

@@ -391,11 +391,12 @@ namespace NetworkAPI
 
             if (ActiveLayoutName.Equals(layoutName, StringComparison.CurrentCultureIgnoreCase))
             {
-                // This queues the temporary-layout work on the thread pool; it can still be
-                // running while the deletion below proceeds.
+                // This queues the temporary-layout work on the thread pool under lockObject; the
+                // deletion below takes the same lock, so the two never rewrite the layout list at once.
                 ActiveLayoutName = NoLayout;
             }
 
+            lock (lockObject)
             using (new NetworkActivity(this))
             {
                 //We need to get layout indexes, delete audio tracks associated to windows of this layout

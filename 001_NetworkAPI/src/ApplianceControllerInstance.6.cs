@@ -471,7 +471,9 @@ namespace NetworkAPI
 
 					result = this.CreateRtspServer(newRtspServerName, rtspServerSettings.EncoderSettings.EncoderName, rtspServerSettings.AudioEncoderSettings != null ? rtspServerSettings.AudioEncoderSettings.AudioEncoderName : null);
 				}
-				result = this.Appliance.GetRtspServer(newRtspServerName, out newRtspServer);
+				// A failed create is returned as it is, so no existing server of that name is overwritten.
+				if (result == Appliance.CommandStatus.OK)
+					result = this.Appliance.GetRtspServer(newRtspServerName, out newRtspServer);
 				if (result == Appliance.CommandStatus.OK && newRtspServer != null)
 				{
 					result = this.SetRtspServerSettings(newRtspServerName, rtspServerSettings);

@@ -936,10 +936,10 @@ namespace NetworkAPI
         public virtual string GetWindowSource(int windowIndex)
         {
             // A non-empty touring name takes precedence over the window's direct source.
-            if (windows.Count > 0)
+            if (windowIndex >= 0 && windowIndex < windows.Count)
             {
                 string tourName;
-                if (Layout.GetWindowClientData(windowIndex, ClientName, "SourceTouring", out tourName) == Appliance.CommandStatus.Success &&
+                if (Layout.GetWindowClientData(windowIndex, ClientName, SourceTouring, out tourName) == Appliance.CommandStatus.Success &&
                     !string.IsNullOrEmpty(tourName))
                 {
                     return tourName;

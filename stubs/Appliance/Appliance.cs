@@ -306,7 +306,8 @@ namespace NetworkAPI
             public Rectangle Position;
             public string Source = string.Empty;
             public int Z;
-            public Dictionary<string, string> ClientData = NewNameMap<string>();
+            // A window's client data names are matched exactly, case included.
+            public Dictionary<string, string> ClientData = new Dictionary<string, string>();
             public List<TextOverlay> Overlays = new List<TextOverlay>();
             public BlendingType Blending;
             public string BlendingBackground = string.Empty;
@@ -1276,6 +1277,12 @@ namespace NetworkAPI
             public CommandStatus SetSettings(AudioTrackSettings settings)
             {
                 return appliance.Change(appliance.audioTracks, Name, s => s.SourceName = settings.SourceName ?? string.Empty);
+            }
+
+            /// <summary>Nothing here appends schedule items to a track, so none are kept; a missing track is NotFound.</summary>
+            public CommandStatus DeleteAllScheduleItems()
+            {
+                return appliance.Change(appliance.audioTracks, Name, s => { });
             }
         }
 
