@@ -39,7 +39,7 @@ namespace Tests
             controller.RenameSource("Clip", "Show");
             controller.ToggleSourcePlayPause("Show");
             appliance.GetSettings("Show", out device);
-            Assert.Equal(State.Paused, device.State);
+            Assert.Equal(State.Playing, device.State);
             Assert.DoesNotContain("Clip", controller.Sources);
 
             controller.DeleteSource("Show");
@@ -48,7 +48,7 @@ namespace Tests
         }
 
         [Theory]
-        [InlineData(State.Stopped, State.Paused)]
+        [InlineData(State.Stopped, State.Playing)]
         [InlineData(State.Playing, State.Paused)]
         [InlineData(State.Paused, State.Playing)]
         public void ToggleSwitchesBetweenPlayingAndPaused(State from, State to)

@@ -178,7 +178,7 @@ namespace Tests
             appliance.GetSettings("Camera", out cameraNow);
             appliance.GetSettings("Page", out pageNow);
             Assert.Equal(State.Playing, cameraNow.State);
-            Assert.Equal(State.Paused, pageNow.State);
+            Assert.Equal(State.Playing, pageNow.State);
         }
     }
 }

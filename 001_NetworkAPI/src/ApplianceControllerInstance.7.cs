@@ -112,8 +112,7 @@ namespace NetworkAPI
             GetSourceSettings(sourceName, out ss);
 
             // toggle between playing and paused states
-            if (ss.State == Appliance.SourceSettings.StreamState.Playing ||
-                ss.State == Appliance.SourceSettings.StreamState.Stopped)
+            if (ss.State == Appliance.SourceSettings.StreamState.Playing)
             {
                 ss.State = Appliance.SourceSettings.StreamState.Paused;
 
@@ -122,7 +121,7 @@ namespace NetworkAPI
                 SetSourceSettings(sourceName, ss, true);
             }
             else
-            {   // assume the state is paused
+            {   // paused or stopped: play
                 ss.State = Appliance.SourceSettings.StreamState.Playing;
 
                 SetSourceSettings(sourceName, ss, true);

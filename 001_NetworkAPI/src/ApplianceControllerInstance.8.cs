@@ -7,6 +7,7 @@ using System.IO;
 using System.Linq;
 using System.Net;
 using System.Text;
+using System.Threading;
 using System.Xml;
 using System.Xml.Serialization;
 
@@ -142,9 +143,9 @@ namespace NetworkAPI
 
             public List<Appliance.StreamingWindow> GetCopy()
             {
-                // This copy is taken without listLock, unlike the indexer. The new list holds the
+                // This copy is taken under listLock, as the indexer is. The new list holds the
                 // same window objects, so changes to a window are seen through both lists.
-                return new List<Appliance.StreamingWindow>(windowList);
+                lock (listLock) return new List<Appliance.StreamingWindow>(windowList);
             }
 
             /// <summary>
@@ -373,12 +374,11 @@ namespace NetworkAPI
                 this.parent = parent;
                 // The counter is static, so it is shared by all controller instances. The BeginNetworkActivity event
                 // fires only on the transition from no activity to some activity.
-                if (counter == 0 && this.parent.BeginNetworkActivity != null)
+                if (Interlocked.Increment(ref counter) == 1 && this.parent.BeginNetworkActivity != null)
                 {
                     this.parent.BeginNetworkActivity(this.parent, new EventArgs());
                 }
 
-                counter++;
                 hasActivity = true;
             }
 
@@ -403,9 +403,8 @@ namespace NetworkAPI
                 {
                     // Free runs at most once because of hasActivity, even when both Dispose and
                     // the finalizer run. When the count returns to zero, EndNetworkActivity is raised.
-                    counter--;
                     // Trigger the event if no other activity is running
-                    if (counter == 0 && parent != null && parent.EndNetworkActivity != null)
+                    if (Interlocked.Decrement(ref counter) == 0 && parent != null && parent.EndNetworkActivity != null)
                     {
                         parent.EndNetworkActivity(this, new EventArgs());
                     }
@@ -437,12 +436,11 @@ namespace NetworkAPI
                 this.parent = parent;
                 // Same scheme as NetworkActivity, with a separate static counter. BeginNetworkConnection marks the
                 // first open connection and EndNetworkConnection marks the last one closed.
-                if (counter == 0 && this.parent.BeginNetworkConnection != null)
+                if (Interlocked.Increment(ref counter) == 1 && this.parent.BeginNetworkConnection != null)
                 {
                     this.parent.BeginNetworkConnection(this.parent, new EventArgs());
                 }
 
-                counter++;
                 hasActivity = true;
             }
 
@@ -463,9 +461,8 @@ namespace NetworkAPI
             {
                 if (hasActivity)
                 {
-                    counter--;
                     // Trigger the event if no other activity is running
-                    if (counter == 0 && parent != null && parent.EndNetworkConnection != null)
+                    if (Interlocked.Decrement(ref counter) == 0 && parent != null && parent.EndNetworkConnection != null)
                     {
                         parent.EndNetworkConnection(this, new EventArgs());
                     }
@@ -996,9 +993,10 @@ namespace NetworkAPI
                     }
 
                     ScheduleManagerInfo.Calendar = information.Calendar;
-                    // Replacing the collection drops the CollectionChanged handler that was hooked
-                    // up in the constructor.
+                    // The new collection gets the CollectionChanged handler that the constructor
+                    // hooked up to the one it replaces.
                     ScheduleManagerInfo.Schedules = information.Schedules;
+                    ScheduleManagerInfo.Schedules.CollectionChanged += new System.Collections.Specialized.NotifyCollectionChangedEventHandler(Schedules_CollectionChanged);
 
                     if (string.IsNullOrEmpty(information.CurrentSchedule))
                         CurrentSchedule = NoneLabel;
