@@ -50,8 +50,4 @@ namespace NetworkAPI
             return virtualSources.Select(virtualSource => virtualSource.ToString()).ToArray();
         }
     }
-
-    public partial class ApplianceControllerInstance
-    {
-    }
 }

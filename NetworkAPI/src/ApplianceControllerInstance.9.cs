@@ -1,8 +1,0 @@
-using Matrox.Extensions;
-
-namespace NetworkAPI
-{
-    public partial class ApplianceControllerInstance
-    {
-    }
-}
