@@ -1000,7 +1000,7 @@ namespace NetworkAPI
 
                     if (string.IsNullOrEmpty(information.CurrentSchedule))
                         CurrentSchedule = NoneLabel;
-                    else if (!IsCurrentcheduleValid(information.CurrentSchedule))
+                    else if (!IsCurrentScheduleValid(information.CurrentSchedule))
                     {
                         // A stored name that is no longer valid is reset to none and written back.
                         // The setter does not save while loading, so the explicit save is needed.
@@ -1147,18 +1147,18 @@ namespace NetworkAPI
                             break;
                         }
                     }
-                    // Process the occurrance commands.
+                    // Process the occurrence commands.
                     else if (!string.IsNullOrEmpty(dateString))
                     {
-                        DateTime occurrance;
+                        DateTime occurrence;
                         // The expected date format is day/month/year, comma, 24-hour time, for
                         // example "31/12/2020,18:05".
-                        if (!DateTime.TryParseExact(dateString, "dd/MM/yyyy,HH:mm", System.Globalization.CultureInfo.InvariantCulture, System.Globalization.DateTimeStyles.None, out occurrance))
+                        if (!DateTime.TryParseExact(dateString, "dd/MM/yyyy,HH:mm", System.Globalization.CultureInfo.InvariantCulture, System.Globalization.DateTimeStyles.None, out occurrence))
                         {
                             break;
                         }
 
-                        scheduleItems.Add(new DateScheduleItem(command, occurrance));
+                        scheduleItems.Add(new DateScheduleItem(command, occurrence));
                     }
                     // Process the weekly or monthly commands.
                     else

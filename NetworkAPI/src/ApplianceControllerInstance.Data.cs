@@ -252,7 +252,7 @@ namespace NetworkAPI
             /// valid only when GetScheduleItems returns at least one item. Any other name is
             /// invalid.
             /// </summary>
-            private bool IsCurrentcheduleValid(string scheduleName)
+            private bool IsCurrentScheduleValid(string scheduleName)
             {
                 if (scheduleName.Equals(NoneLabel, StringComparison.InvariantCultureIgnoreCase))
                     return true;

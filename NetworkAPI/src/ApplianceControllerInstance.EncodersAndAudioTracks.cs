@@ -503,23 +503,23 @@ namespace NetworkAPI {
 				var audioTrackName = this.GetWindowClientAudioTrackName(index, originalLayout);
 				if (!string.IsNullOrEmpty(audioTrackName))
 				{
-					this.GetAudioTrackSettings(audioTrackName, out var ats);
-					var newAts = new Appliance.AudioTrackSettings(ats);
+					this.GetAudioTrackSettings(audioTrackName, out var trackSettings);
+					var newTrackSettings = new Appliance.AudioTrackSettings(trackSettings);
 					// The copy gets a fresh name of the form "<prefix><newLayout>_<source>_<n>"
 					// with n the lowest unused index, so it never collides with tracks of the
 					// original layout.
-					newAts.AudioTrackName = $"{MCAudioTrackNamePrefix}{newName}_{newAts.SourceName}_{this.GetNextUnusedAudioTrackIndex(newName, newAts.SourceName)}";
+					newTrackSettings.AudioTrackName = $"{MCAudioTrackNamePrefix}{newName}_{newTrackSettings.SourceName}_{this.GetNextUnusedAudioTrackIndex(newName, newTrackSettings.SourceName)}";
 
-					this.CreateAudioTrack(newAts.AudioTrackName);
-					var commandStatus = this.SetAudioTrackSettings(newAts.AudioTrackName, newAts);
+					this.CreateAudioTrack(newTrackSettings.AudioTrackName);
+					var commandStatus = this.SetAudioTrackSettings(newTrackSettings.AudioTrackName, newTrackSettings);
 
-					this.SetWindowClientAudioTrackName(index, newAts.AudioTrackName, newLayout);
+					this.SetWindowClientAudioTrackName(index, newTrackSettings.AudioTrackName, newLayout);
 
 					// Only tracks whose settings were applied are listed on the new layout, each
 					// once; the window mapping is written regardless.
-					if (commandStatus == Appliance.CommandStatus.OK && !layoutAudioTracks.Contains(newAts.AudioTrackName))
+					if (commandStatus == Appliance.CommandStatus.OK && !layoutAudioTracks.Contains(newTrackSettings.AudioTrackName))
 					{
-						layoutAudioTracks.Add(newAts.AudioTrackName);
+						layoutAudioTracks.Add(newTrackSettings.AudioTrackName);
 					}
 				}
 			}
@@ -538,14 +538,14 @@ namespace NetworkAPI {
 			for (var index = 0; index < windows.Count; index++)
 			{
 				var audioTrackName = this.GetWindowClientAudioTrackName(index);
-				this.GetAudioTrackSettings(audioTrackName, out var ats);
+				this.GetAudioTrackSettings(audioTrackName, out var trackSettings);
 				// Only tracks whose names carry MCAudioTrackNamePrefix are deleted from the
 				// appliance; other tracks are kept but the window's link to them is still removed.
-				if (ats.AudioTrackName.StartsWith(MCAudioTrackNamePrefix))
+				if (trackSettings.AudioTrackName.StartsWith(MCAudioTrackNamePrefix))
 				{
-					this.DeleteAudioTrack(ats.AudioTrackName);
+					this.DeleteAudioTrack(trackSettings.AudioTrackName);
 				}
-				layoutAudioTracks.Remove(ats.AudioTrackName);
+				layoutAudioTracks.Remove(trackSettings.AudioTrackName);
 				this.DeleteWindowClientAudio(index);
 			}
 			this.Layout.SetAudioTracks(layoutAudioTracks);
@@ -782,24 +782,24 @@ namespace NetworkAPI {
 
 			if (commandStatus == Appliance.CommandStatus.OK && audioOutputs != null && audioOutputs.Length > 0)
 			{
-				var indexLst = new List<int>(audioOutputs.Length);
-				var descLst = new List<string>(audioOutputs.Length);
+				var indexList = new List<int>(audioOutputs.Length);
+				var descriptorList = new List<string>(audioOutputs.Length);
 
 				foreach (var audioOutput in audioOutputs)
 				{
 					// Each output string is "<index> <description>"; e.g. "3 Speakers" gives index
 					// 3 and description "Speakers". Everything after the first space is the
 					// description.
-					var deviceId = audioOutput.IndexOf(' ');
-					var index = Convert.ToInt32(audioOutput.Substring(0, deviceId));
-					var desc = audioOutput.Substring(deviceId + 1);
+					var separatorIndex = audioOutput.IndexOf(' ');
+					var index = Convert.ToInt32(audioOutput.Substring(0, separatorIndex));
+					var desc = audioOutput.Substring(separatorIndex + 1);
 
-					indexLst.Add(index);
-					descLst.Add(desc);
+					indexList.Add(index);
+					descriptorList.Add(desc);
 				}
 
-				audioOutputIndexes = indexLst.ToArray();
-				audioOutputDescriptors = descLst.ToArray();
+				audioOutputIndexes = indexList.ToArray();
+				audioOutputDescriptors = descriptorList.ToArray();
 			}
 
 			return commandStatus;

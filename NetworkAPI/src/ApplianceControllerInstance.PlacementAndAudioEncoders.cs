@@ -619,8 +619,8 @@ namespace NetworkAPI {
          build = -1;
          // The anchor is inside the last group, which still requires the whole string to match. Up
          // to 8 digits always fit in an int, so the conversions cannot overflow.
-         System.Text.RegularExpressions.Regex myRegex = new System.Text.RegularExpressions.Regex(@"^(\d{1,8})\.(\d{1,4})\.(\d{1,4})\.(\d{1,4}$)");
-         System.Text.RegularExpressions.Match matchResults = myRegex.Match(packageVersion);
+         System.Text.RegularExpressions.Regex versionRegex = new System.Text.RegularExpressions.Regex(@"^(\d{1,8})\.(\d{1,4})\.(\d{1,4})\.(\d{1,4}$)");
+         System.Text.RegularExpressions.Match matchResults = versionRegex.Match(packageVersion);
 
          if (matchResults.Success) {
             major = Convert.ToInt32(matchResults.Groups[1].Value);

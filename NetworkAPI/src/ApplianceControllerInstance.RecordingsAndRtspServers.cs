@@ -366,14 +366,14 @@ namespace NetworkAPI
 
 		protected virtual Appliance.CommandStatus GetAdjustedRecordingList(out string[] applianceRecordings)
 		{
-			string[] trialApplianceRecordings = null;
-			Appliance.CommandStatus result = appliance.GetRecordingNames(out trialApplianceRecordings);
+			string[] recordingNames = null;
+			Appliance.CommandStatus result = appliance.GetRecordingNames(out recordingNames);
 			if (result == Appliance.CommandStatus.OK || result == Appliance.CommandStatus.NotFound)
 			{
 				List<String> recordingList = new List<string>();
-				if (trialApplianceRecordings != null)
+				if (recordingNames != null)
 				{
-					recordingList.AddRange(trialApplianceRecordings);
+					recordingList.AddRange(recordingNames);
 				}
 
 				recordingList.Sort();
@@ -382,7 +382,7 @@ namespace NetworkAPI
 			}
 			else
 			{
-				applianceRecordings = trialApplianceRecordings;
+				applianceRecordings = recordingNames;
 			}
 
 			return result;
@@ -712,14 +712,14 @@ namespace NetworkAPI
 
 		protected virtual Appliance.CommandStatus GetAdjustedRtspServerList(out string[] applianceRtspServers)
 		{
-			string[] trialApplianceRtspServers = null;
-			Appliance.CommandStatus result = appliance.GetRtspServerNames(out trialApplianceRtspServers);
+			string[] rtspServerNames = null;
+			Appliance.CommandStatus result = appliance.GetRtspServerNames(out rtspServerNames);
 			if (result == Appliance.CommandStatus.OK || result == Appliance.CommandStatus.NotFound)
 			{
 				List<String> rtspServerList = new List<string>();
-				if (trialApplianceRtspServers != null)
+				if (rtspServerNames != null)
 				{
-					rtspServerList.AddRange(trialApplianceRtspServers);
+					rtspServerList.AddRange(rtspServerNames);
 				}
 
 				rtspServerList.Sort();
@@ -728,7 +728,7 @@ namespace NetworkAPI
 			}
 			else
 			{
-				applianceRtspServers = trialApplianceRtspServers;
+				applianceRtspServers = rtspServerNames;
 			}
 
 			return result;

@@ -57,15 +57,15 @@ namespace NetworkAPI
 
             lock (sourceCache)
             {
-                string s = null;
+                string passphrase = null;
                 if (skipPassphrase)
                 {
                     // Throws KeyNotFoundException if the source is not in the cache yet; the old
                     // passphrase is read before the entry is replaced so it can be carried over.
-                    s = sourceCache[sourceName].Passphrase;
+                    passphrase = sourceCache[sourceName].Passphrase;
 
                     // if skiping passphrase - Reconstruct with pervious pass, in case nothing new to change
-                    sourceCache[sourceName] = new Appliance.SourceSettings(settings) { Passphrase = s };
+                    sourceCache[sourceName] = new Appliance.SourceSettings(settings) { Passphrase = passphrase };
 
                 }
                 else
@@ -432,9 +432,9 @@ namespace NetworkAPI
                                 // only need to check if one of the sources in the virtual source has audio
                                 if (sourceCache.ContainsKey(s))
                                 {
-                                    Appliance.SourceSettings ss = sourceCache[s];
-                                    if (ss.Type == Appliance.SourceSettings.SourceType.Input ||
-                                       ss.Type == Appliance.SourceSettings.SourceType.IPSource)
+                                    Appliance.SourceSettings memberSettings = sourceCache[s];
+                                    if (memberSettings.Type == Appliance.SourceSettings.SourceType.Input ||
+                                       memberSettings.Type == Appliance.SourceSettings.SourceType.IPSource)
                                     {
                                         pair.Value.AudioTrack = true;
                                         break;
@@ -523,8 +523,8 @@ namespace NetworkAPI
                                 // only need to check if one of the sources in the virtual source has audio
                                 if (sourceCache.ContainsKey(s))
                                 {
-                                    Appliance.SourceSettings s_ss = sourceCache[s];
-                                    if (s_ss.Type == Appliance.SourceSettings.SourceType.Input || s_ss.Type == Appliance.SourceSettings.SourceType.IPSource)
+                                    Appliance.SourceSettings memberSettings = sourceCache[s];
+                                    if (memberSettings.Type == Appliance.SourceSettings.SourceType.Input || memberSettings.Type == Appliance.SourceSettings.SourceType.IPSource)
                                     {
                                         pair.Value.AudioTrack = true;
                                         break;
@@ -701,7 +701,7 @@ namespace NetworkAPI
             Appliance.CommandStatus status = Appliance.CommandStatus.UnknownError;
 
             // Copy of the settings to apply on the appliance
-            Appliance.StreamingServerSettings s = new Appliance.StreamingServerSettings(settings);
+            Appliance.StreamingServerSettings settingsToApply = new Appliance.StreamingServerSettings(settings);
 
             lock (streamingServerCache)
             {
@@ -709,16 +709,16 @@ namespace NetworkAPI
                 streamingServerCache[streamingServerName] = new Appliance.StreamingServerSettings(settings);
             }
 
-            // Get ServerStream
-            Appliance.StreamingServer serverStream;
-            status = this.Appliance.GetStreamingServer(streamingServerName, out serverStream);
-            if (status == Appliance.CommandStatus.OK && serverStream != null)
+            // Get the streaming server
+            Appliance.StreamingServer streamingServer;
+            status = this.Appliance.GetStreamingServer(streamingServerName, out streamingServer);
+            if (status == Appliance.CommandStatus.OK && streamingServer != null)
             {
                 // This is used here as because we do not change/use the password when sent up
-                if (skipPassphrase) s.NewPassphrase = null;
+                if (skipPassphrase) settingsToApply.NewPassphrase = null;
                 
                 // Now applies change to sever
-                status = serverStream.SetSettings(s);
+                status = streamingServer.SetSettings(settingsToApply);
             }
 
             return status;
@@ -830,13 +830,13 @@ namespace NetworkAPI
                 if (name != NoStreamingServer)
                 {
                     // Retrieve the StreamingServerSettings
-                    Appliance.CommandStatus commomandStatus = this.Appliance.GetStreamingServerSettings(name, out settings);
+                    Appliance.CommandStatus commandStatus = this.Appliance.GetStreamingServerSettings(name, out settings);
 
-                    if (commomandStatus != Appliance.CommandStatus.OK)
+                    if (commandStatus != Appliance.CommandStatus.OK)
                     {
                         // Save off the Appliance.CommandStatus so the StreamingServers not properly
                         // added to the cache can be detected and handled.
-                        status = commomandStatus;
+                        status = commandStatus;
                     }
                     // If receiving data from Appliance, the settings has been obtained
                     // successfully.  Insert the server in the cache

@@ -144,9 +144,9 @@ namespace NetworkAPI
       {
          // Returns false when the position cannot be accepted; nothing is changed in that case.
          // The call may also update windowIndex and position by reference.
-         bool foundoverlap = EnforceNoOverlapp(allowOverlap, ref windowIndex, ref position);
+         bool positionAccepted = EnforceNoOverlapp(allowOverlap, ref windowIndex, ref position);
 
-         if (foundoverlap)
+         if (positionAccepted)
          {
             using (new NetworkActivity(this))
             {
@@ -166,7 +166,7 @@ namespace NetworkAPI
             }
             OnLayoutChanged();
          }
-         return foundoverlap;
+         return positionAccepted;
       }
 
       /// <summary>
@@ -192,8 +192,8 @@ namespace NetworkAPI
       {
          // -1 stands for a window that does not exist yet when checking for overlap.
          int windowIndex = -1;
-         bool foundoverlap = EnforceNoOverlapp(allowOverlap, ref windowIndex, ref position);
-         if (foundoverlap)
+         bool positionAccepted = EnforceNoOverlapp(allowOverlap, ref windowIndex, ref position);
+         if (positionAccepted)
          {
             ThreadPool.QueueUserWorkItem((param) =>
             {
@@ -486,8 +486,8 @@ namespace NetworkAPI
 
          // Visible tile size is one screen resolution less the average overlap between
          // neighbouring screens; all size candidates below are built from it.
-         int controllerHorizTileSize = ScreenResolution.Width - averageColumnOverlapp;
-         int controllerVertTileSize = ScreenResolution.Height - averageRowOverlapp;
+         int controllerHorizTileSize = ScreenResolution.Width - averageColumnOverlap;
+         int controllerVertTileSize = ScreenResolution.Height - averageRowOverlap;
          // Below one full screen in either direction, only quarter, half and full tile sizes are
          // candidates; closestHeightDistance starts at the change from the current height, so the
          // window keeps its old size unless a candidate is nearer than that.

@@ -55,8 +55,8 @@ namespace NetworkAPI
 
         private int averageColumnGap = 0;
         private int averageRowGap = 0;
-        private int averageColumnOverlapp = 0;
-        private int averageRowOverlapp = 0;
+        private int averageColumnOverlap = 0;
+        private int averageRowOverlap = 0;
 
         private string[] layouts;
         private Appliance.Layout layout;
@@ -601,14 +601,14 @@ namespace NetworkAPI
                 // -40 gives an overlap of 20.
                 if (averageColumnGap < 0)
                 {
-                    averageColumnOverlapp = averageColumnGap / -2;
+                    averageColumnOverlap = averageColumnGap / -2;
                     averageColumnGap = 0;
                 }
                 // Same rule as for columns: a negative row gap becomes half its size as overlap,
                 // and the row gap becomes zero.
                 if (averageRowGap < 0)
                 {
-                    averageRowOverlapp = averageRowGap / -2;
+                    averageRowOverlap = averageRowGap / -2;
                     averageRowGap = 0;
                 }
 
