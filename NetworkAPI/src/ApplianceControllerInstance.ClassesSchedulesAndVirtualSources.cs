@@ -727,43 +727,10 @@ namespace NetworkAPI
                 ScheduleManagerInfo.Schedules.CollectionChanged += new System.Collections.Specialized.NotifyCollectionChangedEventHandler(Schedules_CollectionChanged);
             }
 
-            private EventHandler itemChanged;
-
             /// <summary>
             /// Represents a change in the manager.
             /// </summary>
-            public event EventHandler ItemChanged
-            {
-                // This is a lock-free add and remove. The loop retries the compare-exchange until
-                // no other thread has changed the delegate between the read and the write.
-                add
-                {
-                    EventHandler handler = itemChanged;
-                    EventHandler assumed;
-
-                    do
-                    {
-                        assumed = handler;
-                        EventHandler newHandler = (EventHandler)System.Delegate.Combine(assumed, value);
-                        handler = System.Threading.Interlocked.CompareExchange(
-                            ref itemChanged, newHandler, assumed);
-                    } while (handler != assumed);
-                }
-
-                remove
-                {
-                    EventHandler handler = itemChanged;
-                    EventHandler assumed;
-
-                    do
-                    {
-                        assumed = handler;
-                        EventHandler newHandler = (EventHandler)System.Delegate.Remove(assumed, value);
-                        handler = System.Threading.Interlocked.CompareExchange(
-                            ref itemChanged, newHandler, assumed);
-                    } while (handler != assumed);
-                }
-            }
+            public event EventHandler ItemChanged;
 
             #region Properties
 
@@ -846,8 +813,8 @@ namespace NetworkAPI
                         }
 
                         SaveToController();
-                        if (itemChanged != null)
-                            itemChanged(this, EventArgs.Empty);
+                        if (ItemChanged != null)
+                            ItemChanged(this, EventArgs.Empty);
                         return;
                     }
                     else if (index > -1)
@@ -859,8 +826,8 @@ namespace NetworkAPI
                     ScheduleManagerInfo.CurrentSchedule = value;
                     SaveToController();
 
-                    if (itemChanged != null)
-                        itemChanged(this, EventArgs.Empty);
+                    if (ItemChanged != null)
+                        ItemChanged(this, EventArgs.Empty);
                 }
             }
 
@@ -897,8 +864,8 @@ namespace NetworkAPI
                 lock (this)
                 {
                     ScheduleManagerInfo.Schedules.Add(schedule);
-                    if (itemChanged != null)
-                        itemChanged(this, EventArgs.Empty);
+                    if (ItemChanged != null)
+                        ItemChanged(this, EventArgs.Empty);
                 }
             }
 
@@ -944,8 +911,8 @@ namespace NetworkAPI
                 // before deserializing, and the two must stay paired.
                 appliance.SetControllerClientData(ClientName, this.GetType().ToString(), WebUtility.HtmlEncode(textWriter.ToString()));
                 UpdateCurrentSchedule();
-                if (itemChanged != null)
-                    itemChanged(this, EventArgs.Empty);
+                if (ItemChanged != null)
+                    ItemChanged(this, EventArgs.Empty);
             }
 
             /// <summary>
@@ -1010,8 +977,8 @@ namespace NetworkAPI
                     else
                         CurrentSchedule = information.CurrentSchedule;
 
-                    if (itemChanged != null)
-                        itemChanged(this, EventArgs.Empty);
+                    if (ItemChanged != null)
+                        ItemChanged(this, EventArgs.Empty);
                 }
                 finally
                 {
@@ -1228,7 +1195,7 @@ namespace NetworkAPI
         /// <param name="virtualSource">The virtual source.</param>
         public void UpdateVirtualSource(VirtualSource virtualSource)
         {
-            using (NetworkActivity activity = new NetworkActivity(this))
+            using (new NetworkActivity(this))
             {
                 // Checked before Set, because afterwards the source always exists. Only a new name
                 // raises the source-list change.

@@ -312,7 +312,7 @@ namespace NetworkAPI
             private void Schedules_CollectionChanged(object sender, System.Collections.Specialized.NotifyCollectionChangedEventArgs e)
             {
                 // Raised only when a handler is attached. It carries no details about the change.
-                if (itemChanged != null) itemChanged(this, new EventArgs());
+                if (ItemChanged != null) ItemChanged(this, new EventArgs());
             }
             #endregion
 

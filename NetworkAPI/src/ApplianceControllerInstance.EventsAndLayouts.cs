@@ -222,7 +222,7 @@ namespace NetworkAPI
                         string newLayoutName;
                         lock (lockObject)
                         {
-                            using (NetworkActivity na = new NetworkActivity (this))
+                            using (new NetworkActivity(this))
                             {
                                 if (value == NoLayout)
                                 {

@@ -156,22 +156,13 @@ namespace NetworkAPI
 			using (new NetworkActivity(this))
 			{
 				Appliance.CommandStatus result = Appliance.CommandStatus.UnknownError;
-				bool recordingCacheLocked = false;
-				try
+				lock (recordingCache)
 				{
-					Monitor.Enter(recordingCache, ref recordingCacheLocked);
 					result = this.Appliance.DeleteRecording(recordingName);
 					if( result == Appliance.CommandStatus.OK )
 					{
 						recordingCache.Remove(recordingName);
 						RaiseRecordingListChanged(new EventArgs());
-					}
-				}
-				finally
-				{
-					if (recordingCacheLocked)
-					{
-						Monitor.Exit(recordingCache);
 					}
 				}
 				return result;
@@ -180,10 +171,8 @@ namespace NetworkAPI
 
 		public void GetRecordingSettings(string recordingName, out Appliance.RecordingSettings settings)
 		{
-			bool recordingCacheLocked = false;
-			try
+			lock (recordingCache)
 			{
-				Monitor.Enter(recordingCache, ref recordingCacheLocked);
 				try
 				{
 					settings = new Appliance.RecordingSettings(recordingCache[recordingName]);
@@ -191,13 +180,6 @@ namespace NetworkAPI
 				catch
 				{
 					settings = new Appliance.RecordingSettings();
-				}
-			}
-			finally
-			{
-				if(recordingCacheLocked)
-				{
-					Monitor.Exit(recordingCache);
 				}
 			}
 		}
@@ -236,18 +218,9 @@ namespace NetworkAPI
 		public virtual Appliance.CommandStatus SetRecordingSettings(string recordingName, Appliance.RecordingSettings settings, bool skipUserName = false, bool skipPassword = false)
 		{
 			Appliance.CommandStatus result = Appliance.CommandStatus.UnknownError;
-			bool recordingCacheLocked = false;
-			try
+			lock (recordingCache)
 			{
-				Monitor.Enter(recordingCache, ref recordingCacheLocked);
 				recordingCache[recordingName] = new Appliance.RecordingSettings(settings);
-			}
-			finally
-			{
-				if (recordingCacheLocked)
-				{
-					Monitor.Exit(recordingCache);
-				}
 			}
 
 			Appliance.RecordingSettings settingsSentToAppliance = new Appliance.RecordingSettings(settings);
@@ -493,22 +466,13 @@ namespace NetworkAPI
 			using (new NetworkActivity(this))
 			{
 				Appliance.CommandStatus result = Appliance.CommandStatus.UnknownError;
-				bool rtspServerCacheLocked = false;
-				try
+				lock (rtspServerCache)
 				{
-					Monitor.Enter(rtspServerCache, ref rtspServerCacheLocked);
 					result = this.Appliance.DeleteRtspServer(rtspServerName);
 					if( result == Appliance.CommandStatus.OK )
 					{
 						rtspServerCache.Remove(rtspServerName);
 						RaiseRtspServerListChanged(new EventArgs());
-					}
-				}
-				finally
-				{
-					if (rtspServerCacheLocked)
-					{
-						Monitor.Exit(rtspServerCache);
 					}
 				}
 				return result;
@@ -517,10 +481,8 @@ namespace NetworkAPI
 
 		public void GetRtspServerSettings(string rtspServerName, out Appliance.RtspServerSettings settings)
 		{
-			bool rtspServerCacheLocked = false;
-			try
+			lock (rtspServerCache)
 			{
-				Monitor.Enter(rtspServerCache, ref rtspServerCacheLocked);
 				try
 				{
 					settings = new Appliance.RtspServerSettings(rtspServerCache[rtspServerName]);
@@ -528,13 +490,6 @@ namespace NetworkAPI
 				catch
 				{
 					settings = new Appliance.RtspServerSettings();
-				}
-			}
-			finally
-			{
-				if(rtspServerCacheLocked)
-				{
-					Monitor.Exit(rtspServerCache);
 				}
 			}
 		}
@@ -573,18 +528,9 @@ namespace NetworkAPI
 		public virtual Appliance.CommandStatus SetRtspServerSettings(string rtspServerName, Appliance.RtspServerSettings settings)
 		{
 			Appliance.CommandStatus result = Appliance.CommandStatus.UnknownError;
-			bool rtspServerCacheLocked = false;
-			try
+			lock (rtspServerCache)
 			{
-				Monitor.Enter(rtspServerCache, ref rtspServerCacheLocked);
 				rtspServerCache[rtspServerName] = settings;
-			}
-			finally
-			{
-				if (rtspServerCacheLocked)
-				{
-					Monitor.Exit(rtspServerCache);
-				}
 			}
 
 			Appliance.RtspServer rtspServerToUpdate = null;
@@ -955,10 +901,8 @@ namespace NetworkAPI
 
 		public void GetSourceSettings(string sourceName, out Appliance.SourceSettings settings)
 		{
-			bool sourceCacheLocked = false;
-			try
+			lock (sourceCache)
 			{
-				Monitor.Enter(sourceCache, ref sourceCacheLocked);
 				try
 				{
 					settings = new Appliance.SourceSettings(sourceCache[sourceName]);
@@ -966,13 +910,6 @@ namespace NetworkAPI
 				catch
 				{
 					settings = new Appliance.SourceSettings();
-				}
-			}
-			finally
-			{
-				if(sourceCacheLocked)
-				{
-					Monitor.Exit(sourceCache);
 				}
 			}
 		}

@@ -162,7 +162,7 @@ namespace NetworkAPI
         // Deletes a source.
         public virtual void DeleteSource(string sourceName)
         {
-            using (NetworkActivity activity = new NetworkActivity(this))
+            using (new NetworkActivity(this))
             {
                 // if the sourceName is a virtual source
                 if (this.IsSourceVirtual(sourceName))
@@ -213,8 +213,7 @@ namespace NetworkAPI
                     }
 
                     // update the layout
-                    WaitCallback c = (object param0) => { lock (lockObject) { UpdateLayout(); } };
-                    System.Threading.ThreadPool.QueueUserWorkItem(c);
+                    ThreadPool.QueueUserWorkItem((param) => { lock (lockObject) { UpdateLayout(); } });
                 }
                 else
                 {   // remove the source from the appliance and from the sourceCache
@@ -609,7 +608,7 @@ namespace NetworkAPI
         /// </summary>
         public virtual Appliance.CommandStatus DeleteStreamingServer(string streamingServerName)
         {
-            using (NetworkActivity activity = new NetworkActivity(this))
+            using (new NetworkActivity(this))
             {
                 Appliance.CommandStatus status = NetworkAPI.Appliance.CommandStatus.UnknownError;
 

@@ -192,7 +192,7 @@ namespace NetworkAPI
                     return false;
 
                 string retLayoutPath;
-                using (var networkActivity = new NetworkActivity(this))
+                using (new NetworkActivity(this))
                 {
                     appliance.GetCurrentLayout(out retLayoutPath);
                 }
@@ -419,7 +419,7 @@ namespace NetworkAPI
             lock (sourceCache)
                 sourceCache.Clear();
 
-            using (var networkAccess = new NetworkConnection(this))
+            using (new NetworkConnection(this))
             {
                 this.appliance.Connected -= ApplianceConnected;
                 this.appliance.Connected += ApplianceConnected;
@@ -781,7 +781,7 @@ namespace NetworkAPI
 
         public virtual void Stop(bool disconnect = true)
         {
-            using (var networkAccess = new NetworkActivity(this))
+            using (new NetworkActivity(this))
             {
                 appliance.Stop(disconnect);
                 IsInitialized = false;
@@ -812,7 +812,7 @@ namespace NetworkAPI
         /// </summary>
         public virtual void RenameSource(string originalName, string newName)
         {
-            using (var networkAccess = new NetworkActivity(this))
+            using (new NetworkActivity(this))
             {
                 // Ensure this isn't a virtual source
                 int virtualSourceIndex = VirtualSources.Items.FindIndex(item => item.Name == originalName);
