@@ -1228,7 +1228,7 @@ namespace NetworkAPI
                         string sourceTour;
                         // Only windows tagged with this virtual source's name are rebuilt. Other
                         // windows keep their schedule items.
-                        if ((layout.GetWindowClientData(i, ClientName, "sourcetouring", out sourceTour) == Appliance.ErrorCode.NO_ERROR) &&
+                        if ((layout.GetWindowClientData(i, ClientName, SourceTouring, out sourceTour) == Appliance.ErrorCode.NO_ERROR) &&
                             (sourceTour == virtualSource.Name))
                         {
                             int virtualSourceIndex = VirtualSources.Items.FindIndex(item => item.Name == sourceTour);

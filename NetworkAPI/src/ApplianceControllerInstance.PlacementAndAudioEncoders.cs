@@ -517,7 +517,7 @@ namespace NetworkAPI {
             if (index != windowIndex && index != MarqueeIndex) {
                // A marquee being placed never counts as obstructing anything, and the marquee
                // window itself is never moved.
-               if ((MarqueeIndex == -1 || windowIndex != MarqueeIndex) && position.IntersectsWith(Windows[index].Position)) {
+               if ((MarqueeIndex == InvalidWindowIndex || windowIndex != MarqueeIndex) && position.IntersectsWith(Windows[index].Position)) {
                   obstructedWindowIndexes.Add(index);
                } else {
                   unobstructedWindowIndexes.Add(index);
@@ -529,7 +529,7 @@ namespace NetworkAPI {
       protected void GetMarqueeData() {
          MarqueeIndex = this.GetMarqueeWindowIndex();
          List<Appliance.TextOverlay> textoverlays;
-         // MarqueeIndex may be -1 when no window is flagged as the marquee.
+         // MarqueeIndex may be InvalidWindowIndex when no window is flagged as the marquee.
          this.GetWindowTextOverlays(this.MarqueeIndex, out textoverlays);
          if (textoverlays.Count > 0)
             this.marqueedata = textoverlays[0];
@@ -582,7 +582,7 @@ namespace NetworkAPI {
 
       /// <summary>
       /// Return the window index of the marquee. If 
-      /// no marquee is available, -1 is returned
+      /// no marquee is available, InvalidWindowIndex is returned
       /// </summary>
       private int GetMarqueeWindowIndex() {
          int windowsCount;
@@ -598,7 +598,7 @@ namespace NetworkAPI {
             }
          }
 
-         return -1;
+         return InvalidWindowIndex;
       }
 
       /// <summary>

@@ -190,8 +190,8 @@ namespace NetworkAPI
 
       public void AddWindow(string source, Rectangle position, bool adjustForSource, bool allowOverlap)
       {
-         // -1 stands for a window that does not exist yet when checking for overlap.
-         int windowIndex = -1;
+         // InvalidWindowIndex stands for a window that does not exist yet when checking for overlap.
+         int windowIndex = InvalidWindowIndex;
          bool positionAccepted = EnforceNoOverlapp(allowOverlap, ref windowIndex, ref position);
          if (positionAccepted)
          {
@@ -252,7 +252,7 @@ namespace NetworkAPI
             windows.RemoveAt(windowIndex);
             if (windowIndex == MarqueeIndex)
             {
-               MarqueeIndex = -1;
+               MarqueeIndex = InvalidWindowIndex;
                marqueedata = new Appliance.TextOverlay();
             }
             else
@@ -275,8 +275,8 @@ namespace NetworkAPI
       public bool GetMarquee(out Appliance.TextOverlay marqueedata)
       {
          marqueedata = this.marqueedata;
-         // -1 means no marquee exists. The cached text is still returned in that case.
-         if (MarqueeIndex == -1 || MarqueeIndex > Windows.Count())
+         // InvalidWindowIndex means no marquee exists. The cached text is still returned in that case.
+         if (MarqueeIndex == InvalidWindowIndex || MarqueeIndex > Windows.Count())
          {
             return false;
          }
@@ -290,7 +290,7 @@ namespace NetworkAPI
          marqueeHeight = 0;
          location = MarqueeLocation.Top;
          transparency = false;
-         if (MarqueeIndex == -1 || MarqueeIndex > Windows.Count())
+         if (MarqueeIndex == InvalidWindowIndex || MarqueeIndex > Windows.Count())
          {
             return false;
          }
@@ -325,7 +325,7 @@ namespace NetworkAPI
 
       public void DeleteMarquee()
       {
-         if (MarqueeIndex != -1)
+         if (MarqueeIndex != InvalidWindowIndex)
          {
             DeleteWindow(MarqueeIndex);
          }
@@ -367,7 +367,7 @@ namespace NetworkAPI
          }
 
          int newIndex;
-         if (MarqueeIndex == -1)
+         if (MarqueeIndex == InvalidWindowIndex)
          {
             // A new marquee window is tagged through client data so it can be found again by name.
             Layout.AddWindow(marqueePosition, string.Empty, out newIndex);
@@ -443,9 +443,9 @@ namespace NetworkAPI
 
             if (!SuspendSnapping)
             {
-               // Distances compared against this are squared, so 2500 means a snap point within 50
-               // units.
-               int threshold = 2500; //50 x 50
+               // Distances compared against this are squared, so this means a snap point within
+               // SnapThreshold units.
+               int threshold = SnapThreshold * SnapThreshold;
 
                // Candidates from windows, output centres and wall centre are gathered first;
                // SnapToRectangles then only replaces the best pair if an output corner is strictly
@@ -583,7 +583,7 @@ namespace NetworkAPI
          // Bringing forward is only offered when a window above this one in ZOrderedWindows, which
          // is sorted front to back, actually overlaps it; otherwise the change would have no
          // visible effect.
-         if (windowIndex != -1 && windowIndex < Windows.Count && Windows[windowIndex].Z < WindowsCount - 1)
+         if (windowIndex != InvalidWindowIndex && windowIndex < Windows.Count && Windows[windowIndex].Z < WindowsCount - 1)
          {
             for (int i = 0; windowIndex != ZOrderedWindows[i]; ++i) //test all windows before including window in ZOrder
             {
@@ -608,7 +608,7 @@ namespace NetworkAPI
             return false;
          if (Capabilities.IsSupported(Appliance.Capability.Window_Zindex) != Appliance.CommandStatus.OK)
             return false;
-         if (windowIndex != -1 && windowIndex < Windows.Count && windows[windowIndex].Z != 0)
+         if (windowIndex != InvalidWindowIndex && windowIndex < Windows.Count && windows[windowIndex].Z != 0)
          {
             // ZOrderedList is sorted front to back, so windows with a lower Z than this one start
             // at Count - Z.
@@ -653,7 +653,7 @@ namespace NetworkAPI
                WindowList[windowIndex].Z = WindowsCount;
                layout.SetWindow(windowIndex, WindowsCount);
 
-               if (-1 != MarqueeIndex)
+               if (InvalidWindowIndex != MarqueeIndex)
                {
                   WindowList[MarqueeIndex].Z = WindowsCount + 1;
                   layout.SetWindow(MarqueeIndex, WindowsCount + 1);
@@ -864,7 +864,7 @@ namespace NetworkAPI
          }
 
          // Keep the marquee (if enabled) in front
-         if (this.MarqueeIndex != -1)
+         if (this.MarqueeIndex != InvalidWindowIndex)
          {
             this.BringToFront(MarqueeIndex);
          }

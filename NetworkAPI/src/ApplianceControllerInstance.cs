@@ -958,7 +958,7 @@ namespace NetworkAPI
         public int GetWindowZ(int windowIndex)
         {
             // Returns -1 for the invalid index, an out-of-range index, or an empty list.
-            if (-1 == windowIndex || windowIndex > windows.Count - 1 || windows == null || windows.Count == 0)
+            if (InvalidWindowIndex == windowIndex || windowIndex > windows.Count - 1 || windows == null || windows.Count == 0)
                 return -1;
             else
                 return windows[windowIndex].Z;
