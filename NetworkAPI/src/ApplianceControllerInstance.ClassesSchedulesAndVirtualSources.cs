@@ -529,7 +529,7 @@ namespace NetworkAPI
                 int areaDifference = x.GetArea() - y.GetArea();
                 if (areaDifference != 0)
                 {
-                    return x.GetArea() - y.GetArea();
+                    return areaDifference;
                 }
                 else
                 {
@@ -755,7 +755,6 @@ namespace NetworkAPI
                 set
                 {
                     appliance = value;
-                    return;
                 }
             }
 
@@ -819,8 +818,7 @@ namespace NetworkAPI
                     }
                     else if (index > -1)
                     {
-                        BaseSchedule s = this.ScheduleManagerInfo.Schedules[index];
-                        ApplySchedule(s);
+                        ApplySchedule(this.ScheduleManagerInfo.Schedules[index]);
                     }
 
                     ScheduleManagerInfo.CurrentSchedule = value;

@@ -51,8 +51,7 @@ namespace NetworkAPI {
 		protected Appliance.CommandStatus GetAllEncodersSettings(ref Dictionary<String, Appliance.EncoderSettings> encoderCache, String[] encoderNames)
 		{
 			// Delegates to the overload without a progress callback.
-			var commandStatus = GetAllEncodersSettings(ref encoderCache, encoderNames, null);
-			return commandStatus;
+			return GetAllEncodersSettings(ref encoderCache, encoderNames, null);
 		} // GetAllEncodersSettings Networking Steps
 
 		protected virtual Appliance.CommandStatus GetAllEncodersSettings(ref Dictionary<String, Appliance.EncoderSettings> encoderCache, String[] encoderNames, Action action) {
@@ -672,8 +671,7 @@ namespace NetworkAPI {
 
 		protected Appliance.CommandStatus GetAllAudioTracksSettings(ref Dictionary<string, Appliance.AudioTrackSettings> audioTrackCache, string[] audioTrackNames)
 		{
-			var commandStatus = GetAllAudioTracksSettings(ref audioTrackCache, audioTrackNames, null);
-			return commandStatus;
+			return GetAllAudioTracksSettings(ref audioTrackCache, audioTrackNames, null);
 		} // GetAllAudioTracksSettings Networking Steps
 
 		protected virtual Appliance.CommandStatus GetAllAudioTracksSettings(

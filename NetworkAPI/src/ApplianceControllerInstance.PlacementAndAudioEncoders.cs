@@ -154,14 +154,12 @@ namespace NetworkAPI {
             }
          }
 
-         AreaSorter sorter = new AreaSorter();
-         areas.Sort(sorter);
+         areas.Sort(new AreaSorter());
 
 
          // Strict comparison: a space exactly MinWindowSize wide or high is dropped, and because
          // both sides are tested, thin strips left by the split are discarded.
-         List<Rectangle> workingAreas = areas.Where(x => x.Width > MinWindowSize && x.Height > MinWindowSize).ToList<Rectangle>();
-         return workingAreas;
+         return areas.Where(x => x.Width > MinWindowSize && x.Height > MinWindowSize).ToList();
       }
 
 
@@ -656,8 +654,6 @@ namespace NetworkAPI {
 
          status = this.Appliance.CreateAudioEncoder(audioEncoderName, sourceName);
          if (Appliance.CommandStatus.OK == status) {
-            var audioEncoderSettings = new Appliance.AudioEncoderSettings();
-
             Appliance.AudioEncoderSettings settings = new Appliance.AudioEncoderSettings();
             status = this.Appliance.GetAudioEncoderSettings(audioEncoderName, out settings);
             if (Appliance.CommandStatus.OK == status) {
@@ -754,14 +750,14 @@ namespace NetworkAPI {
 
       protected Appliance.CommandStatus GetAllAudioEncodersSettings(ref Dictionary<string, Appliance.AudioEncoderSettings> audioEncoderCache) {
          audioEncoderCache.Clear();
-         Dictionary<string, Appliance.AudioEncoderSettings> tmp = null;
-         Appliance.CommandStatus status = this.Appliance.GetAllAudioEncodersSettings(out tmp);
+         Dictionary<string, Appliance.AudioEncoderSettings> allSettings = null;
+         Appliance.CommandStatus status = this.Appliance.GetAllAudioEncodersSettings(out allSettings);
 
          // The entry for "no encoder" is always present, so lists built from the cache offer it as
          // a choice.
          audioEncoderCache[this.NoAudioEncoder] = new Appliance.AudioEncoderSettings();//we must add none
 
-         foreach (var item in tmp) {
+         foreach (var item in allSettings) {
             audioEncoderCache.Add(item.Key, item.Value);
          }
          return status;
@@ -810,9 +806,7 @@ namespace NetworkAPI {
       }
 
       protected Appliance.CommandStatus GetAllAudioEncodersSettings(ref Dictionary<string, Appliance.AudioEncoderSettings> audioEncoderCache, string[] audioEncoderNames) {
-         Appliance.CommandStatus status =
-              this.GetAllAudioEncodersSettings(ref audioEncoderCache, audioEncoderNames, null);
-         return status;
+         return this.GetAllAudioEncodersSettings(ref audioEncoderCache, audioEncoderNames, null);
       }
 
       protected virtual Appliance.CommandStatus GetAllAudioEncodersSettings(ref Dictionary<string, Appliance.AudioEncoderSettings> audioEncoderCache, string[] audioEncoderNames, Action action) {
@@ -857,17 +851,17 @@ namespace NetworkAPI {
          Appliance.CommandStatus status = this.appliance.GetAudioEncoderNames(out applianceKeys);
 
          if (Appliance.CommandStatus.OK == status || status == Appliance.CommandStatus.NotFound) {
-            List<string> tmp = new List<string>();
+            List<string> adjustedList = new List<string>();
 
             if (applianceKeys != null) {
-               tmp.AddRange(applianceKeys);
+               adjustedList.AddRange(applianceKeys);
             }
 
             // Sorted first, then "no encoder" is inserted, so it is always first. NotFound is
             // treated as an empty list.
-            tmp.Sort();
-            tmp.Insert(0, this.NoAudioEncoder);
-            applianceAudioEncoders = tmp.ToArray();
+            adjustedList.Sort();
+            adjustedList.Insert(0, this.NoAudioEncoder);
+            applianceAudioEncoders = adjustedList.ToArray();
          } else {
             applianceAudioEncoders = applianceKeys;
          }

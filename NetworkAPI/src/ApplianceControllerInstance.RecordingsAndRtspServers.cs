@@ -306,8 +306,7 @@ namespace NetworkAPI
 
 		protected Appliance.CommandStatus GetAllRecordingsSettings(ref Dictionary<string, Appliance.RecordingSettings> recordingCache, string[] recordingNames)
 		{
-			Appliance.CommandStatus result = this.GetAllRecordingsSettings(ref recordingCache, recordingNames, null);
-			return result;
+			return this.GetAllRecordingsSettings(ref recordingCache, recordingNames, null);
 		}
 
 		protected virtual Appliance.CommandStatus GetAllRecordingsSettings(ref Dictionary<string, Appliance.RecordingSettings> recordingCache, string[] recordingNames, Action action)
@@ -625,8 +624,7 @@ namespace NetworkAPI
 
 		protected Appliance.CommandStatus GetAllRtspServersSettings(ref Dictionary<string, Appliance.RtspServerSettings> rtspServerCache, string[] rtspServerNames)
 		{
-			Appliance.CommandStatus result = this.GetAllRtspServersSettings(ref rtspServerCache, rtspServerNames, null);
-			return result;
+			return this.GetAllRtspServersSettings(ref rtspServerCache, rtspServerNames, null);
 		}
 
 		protected virtual Appliance.CommandStatus GetAllRtspServersSettings(ref Dictionary<string, Appliance.RtspServerSettings> rtspServerCache, string[] rtspServerNames, Action action)

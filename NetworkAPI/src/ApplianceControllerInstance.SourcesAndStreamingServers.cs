@@ -327,7 +327,7 @@ namespace NetworkAPI
 
                 // add the appliance sources
                 if (appSources != null)
-                    allSources.AddRange(appSources.ToList());
+                    allSources.AddRange(appSources);
 
                 // add the virtual sources
                 allSources.AddRange(virtualSources.Items.ToStringArray());
@@ -610,7 +610,7 @@ namespace NetworkAPI
         {
             using (new NetworkActivity(this))
             {
-                Appliance.CommandStatus status = NetworkAPI.Appliance.CommandStatus.UnknownError;
+                Appliance.CommandStatus status = Appliance.CommandStatus.UnknownError;
 
                 // The appliance delete runs inside the cache lock so the cache entry goes only
                 // after the delete succeeds.
@@ -810,8 +810,7 @@ namespace NetworkAPI
 
         protected Appliance.CommandStatus GetAllStreamingServersSettings(ref Dictionary<string, Appliance.StreamingServerSettings> streamingServerCache, string[] streamingServerNames)
         {
-            Appliance.CommandStatus status = GetAllStreamingServersSettings(ref streamingServerCache, streamingServerNames, null);
-            return status;
+            return GetAllStreamingServersSettings(ref streamingServerCache, streamingServerNames, null);
         }
 
         protected virtual Appliance.CommandStatus GetAllStreamingServersSettings(ref Dictionary<string, Appliance.StreamingServerSettings> streamingServerCache, string[] streamingServerNames, Action action)

@@ -1,4 +1,3 @@
-using Matrox;
 using Matrox.Extensions;
 using System;
 using System.Collections.Generic;
@@ -800,9 +799,7 @@ namespace NetworkAPI
       }
       public Appliance.CommandStatus Dir(string path, out string[] items)
       {
-         var result = appliance.Dir(path, out items);
-
-         return result;
+         return appliance.Dir(path, out items);
       }
 
       public void Keyboard(int scancode, Appliance.KeyState keyState)
