@@ -76,30 +76,28 @@ namespace NetAPIClientForServiceStack
         /// </summary>
         /// <param name="netAPICommand"></param>
         /// <returns>
-        /// A string containing the NetAPI response value.  Note that "{ "Result" :" is being removed using fancy 
-        /// SPLINQ powers :)
+        /// A string containing the NetAPI response value.  Note that "{ "Result" :" is being removed using LINQ.
         /// </returns>
         public async Task<string> GetCmdResponse(string netAPICommand)
         {
 
             try
             {
-                using (var AsyncCts = new CancellationTokenSource(60 * 1000))
+                using (var timeoutSource = new CancellationTokenSource(60 * 1000))
                 {
                     /// Encoding the URL commmand to prepare for going in the URL.  Note that the syntax is NetApiInstructions, version 1.3, parts 7h/i
                     var encodedCommand = HttpUtility.UrlEncode(netAPICommand, Encoding.UTF8);
                     encodedCommand = encodedCommand.Replace("%2f", "%252F");
                     encodedCommand = encodedCommand.Replace("+", "%20");
-                    string bearerTarget = uriString + @"/NetAPICmd?command=" + encodedCommand ;
-                    var response = await this.SendAsync("GET", bearerTarget, AsyncCts.Token).ConfigureAwait(false);
+                    string requestUri = uriString + @"/NetAPICmd?command=" + encodedCommand ;
+                    var response = await this.SendAsync("GET", requestUri, timeoutSource.Token).ConfigureAwait(false);
                     // Cleaning the string coming back.  The NetAPI web service gives us a response that comes back like
                     // { "Result" : "some value here" }
-                    // Use fancy SP-LINQ here...
+                    // Use LINQ here...
                     var responseAsDictionary = new JavaScriptSerializer().Deserialize<Dictionary<string, string>>(response);
                     if (responseAsDictionary.Count > 0)
                     {
-                        var result = responseAsDictionary.First();
-                        return result.Value;
+                        return responseAsDictionary.First().Value;
                     }
 
                     return response;
@@ -116,15 +114,13 @@ namespace NetAPIClientForServiceStack
 
             try
             {
-                using (var AsyncCts = new CancellationTokenSource(60 * 1000))
+                using (var timeoutSource = new CancellationTokenSource(60 * 1000))
                 {
-                    int numVal = netAPIPreviewAttributes.Continuous ? 1 : 0;
+                    int continuous = netAPIPreviewAttributes.Continuous ? 1 : 0;
                     string queryString = "?SourceName=" + HttpUtility.UrlEncode(netAPIPreviewAttributes.SourceName, Encoding.UTF8)  + "&width=" + netAPIPreviewAttributes.PreviewWidth + 
-                                        "&height=" + netAPIPreviewAttributes.PreviewHeight + "&Continuous=" + numVal;
-                    string bearerTarget = uriString + @"/NetAPI/ImagePreview/" + queryString;
-                    var response = await this.SendImageAsync("GET", bearerTarget, AsyncCts.Token).ConfigureAwait(false);
-                    // Return the result. 
-                    return response;
+                                        "&height=" + netAPIPreviewAttributes.PreviewHeight + "&Continuous=" + continuous;
+                    string requestUri = uriString + @"/NetAPI/ImagePreview/" + queryString;
+                    return await this.SendImageAsync("GET", requestUri, timeoutSource.Token).ConfigureAwait(false);
 
                 }
             }
@@ -138,16 +134,12 @@ namespace NetAPIClientForServiceStack
 
         private async Task<string> SendAsync(string method, string baseUri, CancellationToken cancellationToken)
         {
-            var responseResult = default(string);
-            var RequestString = string.Empty;
+            string responseResult;
             // This is used to cancel an asynchronous call if it takes too long.
             var cancellationTaskCompletionSource = new TaskCompletionSource<bool>();
-            Action tcs = null;
-            tcs = () => cancellationTaskCompletionSource.TrySetResult(true);
-            using (cancellationToken.Register(tcs))
+            using (cancellationToken.Register(() => cancellationTaskCompletionSource.TrySetResult(true)))
             {
                     // Initializing the HTTP client
-                    RequestString = string.Empty;
                     var request = (HttpWebRequest)WebRequest.Create(baseUri);
                     request.Proxy = new WebProxy();
                     request.Method = method;
@@ -185,9 +177,7 @@ namespace NetAPIClientForServiceStack
                             using (var stream = response.GetResponseStream())
                             using (var reader = new StreamReader(stream))
                             {
-                                RequestString = await reader.ReadToEndAsync().ConfigureAwait(false);
-
-                                responseResult =   RequestString;
+                                responseResult = await reader.ReadToEndAsync().ConfigureAwait(false);
                             }
                         }
                     }
@@ -209,15 +199,11 @@ namespace NetAPIClientForServiceStack
         {
             Tuple<string, byte[]> responseResult;
 
-            var RequestString = string.Empty;
             // This is used to cancel an asynchronous call if it takes too long.
             var cancellationTaskCompletionSource = new TaskCompletionSource<bool>();
-            Action tcs = null;
-            tcs = () => cancellationTaskCompletionSource.TrySetResult(true);
-            using (cancellationToken.Register(tcs))
+            using (cancellationToken.Register(() => cancellationTaskCompletionSource.TrySetResult(true)))
             {
                     // Initializing the HTTP client
-                    RequestString = string.Empty;
                     var request = (HttpWebRequest)WebRequest.Create(baseUri);
                     request.Proxy = new WebProxy();
                     request.Method = method;
