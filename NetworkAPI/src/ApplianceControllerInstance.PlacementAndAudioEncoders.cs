@@ -274,11 +274,11 @@ namespace NetworkAPI {
       /// </summary>
       protected Rectangle GetBestSpace(List<Rectangle> occlusions, int sourceIndex) {
 
-         List<Rectangle> freespace = GetFreeLocations(occlusions);
+         List<Rectangle> freeSpaces = GetFreeLocations(occlusions);
 
-         freespace.Sort(new AscendingRectComparer());
+         freeSpaces.Sort(new AscendingRectComparer());
 
-         foreach (Rectangle space in freespace) {
+         foreach (Rectangle space in freeSpaces) {
             if (space.Width >= windows[sourceIndex].Position.Width &&
                space.Height >= windows[sourceIndex].Position.Height) {
                return space;
@@ -286,7 +286,7 @@ namespace NetworkAPI {
          }
          // Throws if the free list is empty; RelocateWindows runs MakeRoom before calling this to
          // avoid that.
-         return freespace.Last();
+         return freeSpaces.Last();
       }
 
       /// <summary>
@@ -526,11 +526,11 @@ namespace NetworkAPI {
 
       protected void GetMarqueeData() {
          MarqueeIndex = this.GetMarqueeWindowIndex();
-         List<Appliance.TextOverlay> textoverlays;
+         List<Appliance.TextOverlay> textOverlays;
          // MarqueeIndex may be InvalidWindowIndex when no window is flagged as the marquee.
-         this.GetWindowTextOverlays(this.MarqueeIndex, out textoverlays);
-         if (textoverlays.Count > 0)
-            this.marqueedata = textoverlays[0];
+         this.GetWindowTextOverlays(this.MarqueeIndex, out textOverlays);
+         if (textOverlays.Count > 0)
+            this.marqueedata = textOverlays[0];
          else
             this.marqueedata = new Appliance.TextOverlay();
       }

@@ -93,9 +93,9 @@ namespace NetworkAPI
                   // give it a chance to catch up.
                   System.Threading.Thread.Sleep(800);
 
-                  Appliance.SourceSettings sourcesettings;
-                  appliance.GetSettings(source, out sourcesettings);
-                  sourceCache[source] = sourcesettings;
+                  Appliance.SourceSettings sourceSettings;
+                  appliance.GetSettings(source, out sourceSettings);
+                  sourceCache[source] = sourceSettings;
                }
             }
          }
